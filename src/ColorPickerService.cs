@@ -22,9 +22,9 @@ namespace OpenGLBrickPile
             // GTK runtime files are expected under the local application data folder; on first run
             // they are moved there from beside the executable.
             string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Gtk");
-            if (!Directory.Exists(path))
+            if (!Directory.Exists(path) && Directory.Exists(Program.exePath + "/Gtk"))
             {
-                Directory.Move(Program.exePath + @"\Gtk", path);
+                Directory.Move(Program.exePath + "/Gtk", path);
             }
             // Every GLib log message is routed to an empty handler, so GTK warnings and errors are
             // all dropped.

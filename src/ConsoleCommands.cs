@@ -345,7 +345,7 @@ namespace OpenGLBrickPile
                             try
                             {
                                 Version = File.ReadAllText(Program.exePath +
-                                                           "\\updates");
+                                                           "/updates");
                             }
                             catch
                             {
@@ -362,7 +362,7 @@ namespace OpenGLBrickPile
                                 ProcessStartInfo startInfo = new ProcessStartInfo
                                 {
                                     FileName = "cmd.exe",
-                                    Arguments = "/c \"" + Program.exePath + "\\AutoUpdater.exe\"",
+                                    Arguments = "/c \"" + Program.exePath + "/AutoUpdater.exe\"",
                                     WorkingDirectory = Program.exePath,
                                     CreateNoWindow = false
                                     ,UseShellExecute = true

@@ -143,7 +143,7 @@ namespace OpenGLBrickPile
         /// the moving buffers and its own slot is pushed out of view. Afterwards the selection's
         /// bounding box, centre and rotation are written to Program for the tools.
         /// </summary>
-        public static void selectCube(object cubeUID, int groupId, bool pseudoCtrl = false) {
+        public static void selectCube(object cubeUID, int groupId = -1, bool pseudoCtrl = false) {
         	Program.AgroupIsSelected = false;
             List<int> store = new List<int>();
             if (!ToolService.hasDefaultBuildingValues())

@@ -39,22 +39,22 @@ namespace OpenGLBrickPile
         {
             try
             {
-                runDll(Program.exePath + "\\UI.dll");
+                runDll(Program.exePath + "/UI.dll");
             }
             catch { }
             try
             {
-                runDll(Program.exePath + "\\Toolbox.dll");
+                runDll(Program.exePath + "/Toolbox.dll");
             }
             catch { }
             try
             {
-                runDll(Program.exePath + "\\NodeHillManager.dll");
+                runDll(Program.exePath + "/NodeHillManager.dll");
             }
             catch { }
             try
             {
-                runDll(Program.exePath + "\\Animator.dll");
+                runDll(Program.exePath + "/Animator.dll");
             }
             catch { }
             string path = Path.Combine(Program.exePath, "UserData", "Plugins");
@@ -75,7 +75,7 @@ namespace OpenGLBrickPile
 
             try
             {
-                runDll(Program.exePath + "\\UIx.dll");
+                runDll(Program.exePath + "/UIx.dll");
             }
             catch { }
 
@@ -184,7 +184,7 @@ namespace OpenGLBrickPile
         }
 
 
-        public static void runEvent(string eventName, object arg1, object arg2)
+        public static void runEvent(string eventName, object arg1 = null, object arg2 = null)
         {
             if (eventName == "onBrickCreated")
             {
@@ -279,7 +279,7 @@ namespace OpenGLBrickPile
             }
         }
 
-        public static void fireEvent(string eventName, object[] plug)
+        public static void fireEvent(string eventName, params object[] plug)
         {
             if (eventListeners.ContainsKey(eventName))
             {

@@ -417,7 +417,7 @@ void main(void)
 
         static void Main(string[] args)
         {
-            exePath = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\";
+            exePath = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "/";
 
             Console.Title = "BrickPile Console";
             ConsoleCommands.clearConsole();
@@ -510,7 +510,7 @@ void main(void)
             {
                 try
                 {
-                    string latestBrk = File.ReadAllText(exePath + "\\latest.path");
+                    string latestBrk = File.ReadAllText(exePath + "/latest.path");
                     loadMap2(latestBrk);
                     // The template and blank maps load but are marked not savable, so the first
                     // save opens a Save As dialog and does not overwrite them.
@@ -1060,7 +1060,7 @@ void main(void)
         {
             // The path is recorded before parsing, so it is recorded even if the load throws. Main
             // reads it back on the next start.
-            File.WriteAllText(exePath + "\\latest.path", brk);
+            File.WriteAllText(exePath + "/latest.path", brk);
             mapName = Path.GetFileName(brk);
             mapPath = brk;
             PluginService.runEvent("onMapChanged");
@@ -1228,7 +1228,7 @@ void main(void)
             program["view_matrix"].SetValue(ViewMatrix);
         }
 
-        public static int createOBJ(string obj, string brickName, System.Numerics.Vector3 Position, System.Numerics.Vector3 Size, System.Numerics.Vector3 Orientation, float r, float g, float b, float Transparency, bool? CanCollide, float? Lr, float? Lg, float? Lb, float? Lrange, string uniqueid, bool locked = false)
+        public static int createOBJ(string obj, string brickName, System.Numerics.Vector3 Position, System.Numerics.Vector3 Size, System.Numerics.Vector3 Orientation, float r, float g, float b, float Transparency, bool? CanCollide = null, float? Lr = null, float? Lg = null, float? Lb = null, float? Lrange = null, string uniqueid = null, bool locked = false)
         {
             string shname = "";
             string modelname = "";
@@ -1395,7 +1395,7 @@ void main(void)
             return id;
         }
 
-        public static (List<System.Numerics.Vector3>, List<System.Numerics.Vector3>) cookOBJ(string obj, string objname, string objModelId)
+        public static (List<System.Numerics.Vector3>, List<System.Numerics.Vector3>) cookOBJ(string obj, string objname, string objModelId = null)
         {
             objModelId = objModelId ?? "";
             #region WebModel Cooker
@@ -1512,17 +1512,17 @@ void main(void)
             // The bundled server template folder is copied to the chosen location. Its
             // user_scripts folder is then emptied, and the map is written as maps/mainmap.brk
             // inside it.
-            string pathClone = exePath + "\\NODE-HILL-S";
+            string pathClone = exePath + "/NODE-HILL-S";
 
-            string pathTo = folder_path + "\\" + mapName;
+            string pathTo = folder_path + "/" + mapName;
             PathCloner.ClonePath(pathClone, pathTo);
             savable = true;
             // After export, the editor's current map becomes the exported copy, so later saves go
             // to the package.
             Program.mapName = "mainmap.brk";
 
-            Program.mapPath = pathTo + "\\maps\\mainmap.brk";
-            PathCloner.CleanFiles(pathTo + "\\user_scripts", false);
+            Program.mapPath = pathTo + "/maps/mainmap.brk";
+            PathCloner.CleanFiles(pathTo + "/user_scripts", false);
             File.WriteAllText(mapPath, brkString);
             changed = false;
 
@@ -1574,7 +1574,7 @@ void main(void)
             return (float)(float)Math.Round((decimal)(val * Math.Pow(10, digits))) / (float)Math.Pow(10, digits);
         }
 
-        private static string buildMapString(bool noGroups)
+        internal static string buildMapString(bool noGroups)
         {
             StringBuilder brkString = new StringBuilder();
             // File layout: a header line and a blank line, then one line each for ambience,
@@ -1745,7 +1745,7 @@ void main(void)
             Gl.ClearColor(skyColor.R/255f, skyColor.G / 255f, skyColor.B / 255f, skyColor.A / 255f);
         }
 
-        public static void clearVBOs(bool reset)
+        public static void clearVBOs(bool reset = false)
         {
             if (reset)
             {
@@ -2977,7 +2977,7 @@ void main(void)
         }
 
 
-        public static void OnReshape(int? width, int? height)
+        public static void OnReshape(int? width = null, int? height = null)
         {
             Program.width = width ?? Program.width;
             Program.height = height ?? Program.height;
