@@ -171,7 +171,7 @@ namespace OpenGLBrickPile
                     Console.WriteLine("    (If you don't understand one of the features below, dm creator to explain it to you)");
                     Console.WriteLine("    Example Usage Of A Command -> /writeTeam Brick_Hillians 255 127 0 -> underscores are replaced by space");
                     Console.WriteLine(
-                        "\n    /transparency [Amount] -> Sets transparency of selected object(s)\n    /color [R G B] -> Sets specific color for selected object (i'm recommending color tool though)\n    /collision [true/false] or [Empty] -> Sets collision of selected object(s) true or false\n    /anchor [true/false]  or [Empty] -> Sets selected object(s) Anchored or Unanchored\n    /studsnap [Amount] -> Sets object stud snapping\n    /anglesnap [Angle] -> Sets object rotation snapping\n    /loadmodel [ID] -> Creates a model from SandPile Toolbox\n    /toolboxweb -> Opens the SandPile Toolbox\n    /clear -> Clears the console\n    /clearMap -> Loads a blank baseplate map\n    /fieldofview [Angle]-> Sets the FOV (Default:85)\n    /skycolor [R G B] -> Sky coloring\n    /ambiencecolor [R G B] -> Ambience coloring\n    /baseplatecolor [R G B] -> Baseplate coloring\n    /baseplatesize [Amount] -> Baseplate sizing (Recommended: 100 studs)\n    /setLight [Range/Empty] -> Sets selected brick as a light brick (lights only functions in play-test)\n    /createshape [cube,sphere,cylinder,wedge,slope,spawnpoint,dome] -> Creates a new brick with shape\n    /sunintensity [Amount] -> Sets sun intensity (Default: 450 studs)\n    /team -> Shows you the existing teams\n    /writeTeam [NAME R G B] -> Overwrites an existing team or creates if non existant\n    /deleteTeam [NAME] -> Deletes a specific team from current map data\n    /clearTeam -> Clears teams from current map data\n    /bindKey [/commandName arguments] -> Assigns a command to one of the numeration keys(1/2.../9) in your keyboard\n    /key -> Writes binded key commands\n    /clearKey -> Clears all assigned commands\n    /play [Optional Client Amount] -> Save changes & Play-test your map (Adapts to any Node-Hill-S)\n    Type /help2 to see plugin related functions");
+                        "\n    /transparency [Amount] -> Sets transparency of selected object(s)\n    /color [R G B] -> Sets specific color for selected object (i'm recommending color tool though)\n    /collision [true/false] or [Empty] -> Sets collision of selected object(s) true or false\n    /locked [true/false]  or [Empty] -> Sets selected object(s) Locked or Unlocked\n    /studsnap [Amount] -> Sets object stud snapping\n    /anglesnap [Angle] -> Sets object rotation snapping\n    /loadmodel [ID] -> Creates a model from SandPile Toolbox\n    /toolboxweb -> Opens the SandPile Toolbox\n    /clear -> Clears the console\n    /clearMap -> Loads a blank baseplate map\n    /fieldofview [Angle]-> Sets the FOV (Default:85)\n    /skycolor [R G B] -> Sky coloring\n    /ambiencecolor [R G B] -> Ambience coloring\n    /baseplatecolor [R G B] -> Baseplate coloring\n    /baseplatesize [Amount] -> Baseplate sizing (Recommended: 100 studs)\n    /setLight [Range/Empty] -> Sets selected brick as a light brick (lights only functions in play-test)\n    /createshape [cube,sphere,cylinder,wedge,slope,spawnpoint,dome] -> Creates a new brick with shape\n    /sunintensity [Amount] -> Sets sun intensity (Default: 450 studs)\n    /team -> Shows you the existing teams\n    /writeTeam [NAME R G B] -> Overwrites an existing team or creates if non existant\n    /deleteTeam [NAME] -> Deletes a specific team from current map data\n    /clearTeam -> Clears teams from current map data\n    /bindKey [/commandName arguments] -> Assigns a command to one of the numeration keys(1/2.../9) in your keyboard\n    /key -> Writes binded key commands\n    /clearKey -> Clears all assigned commands\n    /play [Optional Client Amount] -> Save changes & Play-test your map (Adapts to any Node-Hill-S)\n    Type /help2 to see plugin related functions");
                     Console.WriteLine("         ~~~Plugin Features~~~");
                     // Lists plugin commands with their help text from slot 0.
                     foreach(KeyValuePair<string, object[]> pluginCommand in PluginCommands)
@@ -647,24 +647,24 @@ namespace OpenGLBrickPile
                         if (args[1].ToLower() == "true")
                         {
                             setLocked(Cube.SelectedCubeUIDS, true);
-                            Console.WriteLine("Have set collision of objects true");
+                            Console.WriteLine("Have set locked of objects true");
                         }
                         else if (args[1].ToLower() == "false")
                         {
                             setLocked(Cube.SelectedCubeUIDS, false);
-                            Console.WriteLine("Have set collision of objects false");
+                            Console.WriteLine("Have set locked of objects false");
                         }
                         else
                         {
                             setLocked(Cube.SelectedCubeUIDS, false);
-                            Console.WriteLine("Have set collision of objects false");
+                            Console.WriteLine("Have set locked of objects false");
                         }
 
                     }
                     catch
                     {
-                        setCollision(Cube.SelectedCubeUIDS, false);
-                        Console.WriteLine("Have set collision of objects false");
+                        setLocked(Cube.SelectedCubeUIDS, false);
+                        Console.WriteLine("Have set locked of objects false");
                     }
                 }
             },
@@ -926,12 +926,12 @@ namespace OpenGLBrickPile
                     {
                         // Uses the raw text so the stored command keeps its casing. runCommand
                         // lowercases it again when it runs.
-                        if (!match2.Split("bindkey ")[1].StartsWith("/"))
+                        if (!match2.Split(" ", 2)[1].StartsWith("/"))
                         {
                             Colorful.Console.WriteLine("Command has to start with '/'",Color.FromArgb(197, 15, 31));
                             return;
                         }
-                        string returnedBound = bindKey(match2.Split("bindkey ")[1]);
+                        string returnedBound = bindKey(match2.Split(" ", 2)[1]);
                         // bindKey's only failure text starts with "F", so the first letter picks
                         // the colour.
                         if (returnedBound.StartsWith("F"))

@@ -473,7 +473,7 @@ namespace OpenGLBrickPile
                     var color = (Color)parameters[5];
                     var thickness = (int)parameters[6];
                     var uid = (int)parameters[7];
-                    UIService.DrawLine(x, y, w, h, color, thickness, uid);
+                    UIService.DrawLine(x, y, w, h, color, uid, thickness);
                 }
                 if (addition == "Text")
                 {
@@ -632,7 +632,7 @@ namespace OpenGLBrickPile
                 }
                 if ((string)parameters[0] == "fovDegrees")
                 {
-                    return Program.FOV * MathF.PI / 180f;
+                    return Program.FOV * 180f / MathF.PI;
                 }
                 if ((string)parameters[0] == "lightOn")
                 {
