@@ -190,7 +190,8 @@ namespace OpenGLBrickPile
             {
                 "template", delegate(string match1, string match2)
                 {
-
+                    Program.savable = false;
+                    Program.loadMap2(Program.exePath + "Template.brk");
                 }
             },
             {

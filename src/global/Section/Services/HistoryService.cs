@@ -37,6 +37,7 @@ namespace OpenGLBrickPile.global.Section.Services
                 newValues = newValues?.Cast<object>().ToList()
             });
             stacks["Future"].Clear();
+            Program.changed = true;
         }
 
         /// <summary>Undoes the newest change and moves it onto the given stack.</summary>
