@@ -577,7 +577,7 @@ namespace OpenGLBrickPile
             {
                 "togglefocus", delegate(string match1, string match2)
                 {
-                    string[] args = match1.Split(" ");
+                    string[] args = (match1 + " ").Split(" ");
                     // "true" or "false" set the flag directly; any other word toggles it.
                     if (args[1] == "true")
                     {
