@@ -43,29 +43,25 @@ namespace OpenGLBrickPile.global.Section.Services
         /// <summary>Undoes the newest change and moves it onto the given stack.</summary>
         public static void rewind(string stack)
         {
-            List<Entry> history = stacks["History"];
-            if (history.Count == 0)
-            {
-                return;
-            }
-            Entry entry = history[history.Count - 1];
-            history.RemoveAt(history.Count - 1);
-            apply(entry, true);
-            stacks[stack].Add(entry);
+            step(stacks["History"], stacks[stack], true);
         }
 
         /// <summary>Redoes the newest undone change.</summary>
         public static void wind()
         {
-            List<Entry> future = stacks["Future"];
-            if (future.Count == 0)
+            step(stacks["Future"], stacks["History"], false);
+        }
+
+        static void step(List<Entry> from, List<Entry> to, bool undo)
+        {
+            if (from.Count == 0)
             {
                 return;
             }
-            Entry entry = future[future.Count - 1];
-            future.RemoveAt(future.Count - 1);
-            apply(entry, false);
-            stacks["History"].Add(entry);
+            Entry entry = from[from.Count - 1];
+            from.RemoveAt(from.Count - 1);
+            apply(entry, undo);
+            to.Add(entry);
         }
 
         public static void clearHistoryService()
