@@ -657,6 +657,7 @@ void main(void)
                         }
                     }
                 }
+                if (!running) break;
 
                 // Rendering stops while the window is minimized, but the buffer swap still runs
                 // each pass.
