@@ -84,6 +84,8 @@ namespace OpenGLBrickPile
                         else
                             lastColor = null;
                         colorDialog.Hide();
+                        colorDialog.Destroy();
+                        while (Application.EventsPending()) Application.RunIteration();
                     }
                 });
             }
