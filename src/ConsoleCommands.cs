@@ -710,9 +710,9 @@ namespace OpenGLBrickPile
                 {
                     try
                     {
-                        // With no range given, the index throws and the catch below clears the
-                        // light from the selection instead.
-                        ck(match2.Split(" ")[1],false);
+                        // With no range given, or one that is not a number, the index or the parse
+                        // throws and the catch below clears the light from the selection instead.
+                        ck(float.Parse(match2.Split(" ")[1]).ToString(),false);
                     }
                     catch
                     {
@@ -1315,8 +1315,7 @@ namespace OpenGLBrickPile
 
             if (!nocolor)
             {
-                // The range is parsed only after the picker closes. A bad range is found after the
-                // colour was chosen, and the exception is lost because this method is async void.
+                // The caller has checked that the range is a number before the picker opens.
                 Color newColor = await ColorPickerService.PickColor(defaultColor);
                 float Range = float.Parse(rangetext);
                 Cube.setLight(Cube.SelectedCubeUIDS,newColor,Range);

@@ -87,7 +87,7 @@ public class EditingTests : GlTest
         Assert.False(Brick(1).Locked);
         Cube.setLight(1, System.Drawing.Color.Red, 20);
         Cube.selectCube(1);
-        ConsoleCommands.runCommand("/setlight");
+        ConsoleCommands.runCommand("/setlight abc"); // a range that is no number clears it, as a missing one does
         Assert.Equal(-1, Brick(1).LRange);
         ConsoleCommands.runCommand("/color red");
         Assert.Equal((255, 0), (Brick(1).R, Brick(1).G));
