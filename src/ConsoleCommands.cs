@@ -1006,9 +1006,9 @@ namespace OpenGLBrickPile
             {
                 "deleteteam", delegate(string match1, string match2)
                 {
-                    // The name is matched in lowercase, since match1 was lowered. Underscores
-                    // become spaces, so "/deleteteam red_team" looks for "red team".
-                    string[] args = match1.Split("/deleteteam ");
+                    // The raw text is used so the team name keeps its casing. Underscores
+                    // become spaces, so "/deleteteam Red_Team" looks for "Red Team".
+                    string[] args = match2.Split(" ", 2);
                     int uid = Teams.findTeamUIDByName(args[1].Replace("_"," "));
                     if (uid == -1)
                     {

@@ -121,14 +121,14 @@ public class EditingTests : GlTest
     public void TeamsAreWrittenRewrittenAndDeleted()
     {
         Open("e.brk", Header);
-        ConsoleCommands.runCommand("/writeTeam red_team 255 0 0");
-        ConsoleCommands.runCommand("/writeTeam red_team 0 255 0");
+        ConsoleCommands.runCommand("/writeTeam Red_Team 255 0 0");
+        ConsoleCommands.runCommand("/writeTeam Red_Team 0 255 0");
         ConsoleCommands.runCommand("/writeTeam blue 0 0 255");
         ConsoleCommands.runCommand("/writeTeam half");
-        Assert.Equal(new[] { "red team", "blue" }, Teams.TeamObjects.Select(t => t.Name));
+        Assert.Equal(new[] { "Red Team", "blue" }, Teams.TeamObjects.Select(t => t.Name));
         Assert.Equal(255, Teams.TeamObjects[0].G);
-        Assert.Contains(">TEAM red team\n\t+COLOR 0 1 0", Program.buildMapString(false));
-        ConsoleCommands.runCommand("/deleteTeam red_team");
+        Assert.Contains(">TEAM Red Team\n\t+COLOR 0 1 0", Program.buildMapString(false));
+        ConsoleCommands.runCommand("/deleteTeam Red_Team");
         Assert.Equal("blue", Teams.TeamObjects.Single().Name);
         ConsoleCommands.runCommand("/clearTeam");
         Assert.Empty(Teams.TeamObjects);
