@@ -357,8 +357,9 @@ namespace OpenGLBrickPile
                            string response = await client.GetStringAsync(url);
                             
                            // An unreadable or empty local file counts as out of date. Any
-                           // difference in text, even whitespace, also triggers the updater.
-                           if (Version != response || Version == "")
+                           // difference in text, even whitespace, also triggers the updater,
+                           // a Windows program started through cmd.exe.
+                           if ((Version != response || Version == "") && OperatingSystem.IsWindows())
                             {
                                 ProcessStartInfo startInfo = new ProcessStartInfo
                                 {
