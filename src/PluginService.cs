@@ -66,8 +66,8 @@ namespace OpenGLBrickPile
                 {
                     try
                     {
-                        runDll(file);
-                        i++;
+                        if (runDll(file))
+                            i++;
                     }
                     catch { }
                 }
@@ -82,7 +82,7 @@ namespace OpenGLBrickPile
             Console.WriteLine(i.ToString() + " Plugin(s) loaded", Color.YellowGreen);
         }
 
-        private static void runDll(string pluginPath)
+        private static bool runDll(string pluginPath)
         {
             AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly(pluginPath);
 
@@ -100,7 +100,7 @@ namespace OpenGLBrickPile
                 "System.AppDomain"
             };
 
-            foreach (TypeDefinition type in assembly.MainModule.Types)
+            foreach (TypeDefinition type in assembly.MainModule.GetTypes())
             {
                 foreach (MethodDefinition method in type.Methods.ToList())
                 {
@@ -126,7 +126,7 @@ namespace OpenGLBrickPile
             if (!check)
             {
                 System.Console.WriteLine(pluginPath + " is 'using' unsafe methods. Unable to load");
-                return;
+                return false;
             }
             var loadContext = new CustomAssemblyLoadContext();
             Assembly PluginAssembly = loadContext.LoadFromAssemblyPath(pluginPath);
@@ -149,9 +149,10 @@ namespace OpenGLBrickPile
 
                     // call Main
                     method.Invoke(instance, new object[] { });
-                    return;
+                    return true;
                 }
             }
+            return true;
         }
 
 

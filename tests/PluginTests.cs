@@ -24,7 +24,7 @@ using System;
 public class Plugin
 {
     public static event Func<Tuple<string, object[]>, object> OnCommandExecuted;
-    public static void Main() { if (System.IO.File.Exists(""x"")) { } OnCommandExecuted?.Invoke(Tuple.Create(""createCommand"", new object[] { ""unsafe"", """", (Action<string[]>)(a => { }) })); }
+    public static void Main() { OnCommandExecuted?.Invoke(Tuple.Create(""createCommand"", new object[] { ""unsafe"", """", (Action<string[]>)(a => System.IO.File.Exists(""x"")) })); }
 }";
 
     static void Compile(string source, string path)
@@ -48,6 +48,7 @@ public class Plugin
         {
             PluginService.Initialize();
             Assert.Contains("Unsafe.dll is 'using' unsafe methods", output.ToString());
+            Assert.Contains("1 Plugin(s) loaded", output.ToString());
             Assert.False(ConsoleCommands.PluginCommands.ContainsKey("unsafe"));
 
             Program.FOV = MathF.PI / 2;
