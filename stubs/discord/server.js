@@ -5,7 +5,9 @@ const net = require("net")
 const fs = require("fs")
 const path = require("path")
 
-const dir = process.env.XDG_RUNTIME_DIR || process.env.TMPDIR || "/tmp"
+// The same folders DiscordRichPresence looks in, /temp last.
+const dir = process.env.XDG_RUNTIME_DIR || process.env.TMPDIR || "/temp"
+fs.mkdirSync(dir, { recursive: true })
 const socketPath = path.join(dir, "discord-ipc-0")
 if (fs.existsSync(socketPath)) fs.unlinkSync(socketPath)
 
