@@ -7,8 +7,8 @@ namespace OpenGLBrickPile
     internal class ColorPickerService
     {
         /// <summary>
-        /// Holds the most recent color taken from the dialog; reset to null when the dialog closes
-        /// without OK, so callers treat null as "cancelled".
+        /// Holds the most recent color taken from the dialog; reset to null when a dialog opens and
+        /// when it closes without OK, so callers treat null as "cancelled".
         /// </summary>
         public static Color? lastColor = null;
         /// <summary>
@@ -33,10 +33,10 @@ namespace OpenGLBrickPile
 
         public static async Task<Color> PickColor(Color? selcolor, Action<ColorChooserDialog>? act = null)
         {
-            init();
-
+            lastColor = null;
             try
             {
+                init();
                 // The dialog runs its own modal loop on a thread-pool thread so the render loop on
                 // the caller's thread keeps going.
                 await Task.Run(() =>
@@ -75,7 +75,7 @@ namespace OpenGLBrickPile
                         }
                         colorDialog.Show();
                         // With a callback, OK adds nothing; lastColor already holds the value the
-                        // callback set on the last change.
+                        // callback set on the last change, or null when nothing changed.
                         if (colorDialog.Run() == (int)ResponseType.Ok)
                         {
                             if (act == null)
