@@ -34,6 +34,22 @@ namespace OpenGLBrickPile
         public static List<Action<string, string>> onFileDropped = new List<Action<string, string>>();
         public static Dictionary<string, List<Action<object[]>>> eventListeners = new Dictionary<string, List<Action<object[]>>>();
         public static Action uiloop;
+        /// <summary>
+        /// Everything written to the console since Program.Main set up the ConsoleRecorder; the
+        /// consoleMessages variable reads it.
+        /// </summary>
+        public static StringWriter consoleMessages = new StringWriter();
+
+        /// <summary>Passes console output on to the console and keeps a copy in consoleMessages.</summary>
+        public class ConsoleRecorder : TextWriter
+        {
+            private readonly TextWriter console;
+            public ConsoleRecorder(TextWriter console) { this.console = console; }
+            public override System.Text.Encoding Encoding => console.Encoding;
+            public override void Write(char value) { console.Write(value); consoleMessages.Write(value); }
+            public override void Write(string value) { console.Write(value); consoleMessages.Write(value); }
+            public override void Write(char[] buffer, int index, int count) { console.Write(buffer, index, count); consoleMessages.Write(buffer, index, count); }
+        }
 
         public static async void Initialize()
         {
@@ -69,7 +85,7 @@ namespace OpenGLBrickPile
                         if (runDll(file))
                             i++;
                     }
-                    catch { }
+                    catch (Exception e) { System.Console.WriteLine(file + " failed to load: " + e.GetBaseException().Message); }
                 }
             }
 
@@ -84,7 +100,7 @@ namespace OpenGLBrickPile
 
         private static bool runDll(string pluginPath)
         {
-            AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly(pluginPath);
+            using AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly(pluginPath);
 
             bool check = true;
 
@@ -665,13 +681,7 @@ namespace OpenGLBrickPile
                 }
                 if ((string)parameters[0] == "consoleMessages")
                 {
-                    using (var sw = new StringWriter())
-                    {
-                        System.Console.SetOut(sw);
-                        string captured = sw.ToString();
-                        System.Console.SetOut(new StreamWriter(System.Console.OpenStandardOutput()) { AutoFlush = true });
-                        return captured;
-                    }
+                    return consoleMessages.ToString();
                 }
                 if ((string)parameters[0] == "sunCameraDirection")
                 {

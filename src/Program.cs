@@ -418,6 +418,7 @@ void main(void)
         static void Main(string[] args)
         {
             exePath = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "/";
+            Console.SetOut(new PluginService.ConsoleRecorder(Console.Out));
 
             Console.Title = "BrickPile Console";
             ConsoleCommands.clearConsole();
@@ -634,12 +635,18 @@ void main(void)
                     }
                     else if (e.type == SDL.SDL_EventType.SDL_DROPFILE)
                     {
-                        string filePath = Marshal.PtrToStringUTF8(e.drop.file);
+                        // Reads the path and frees the string that SDL allocated for the event.
+                        string filePath = SDL.UTF8_ToManaged(e.drop.file, true);
                         if (filePath != null)
                         {
                             // Every dropped file is read whole and passed to plugins, whatever its
-                            // type. Only .brk files also offer to open as a map.
-                            PluginService.runEvent("onFileDropped", Path.GetFileName(filePath), File.ReadAllText(filePath));
+                            // type; a folder or a file that cannot be read is passed over. Only
+                            // .brk files also offer to open as a map.
+                            try
+                            {
+                                PluginService.runEvent("onFileDropped", Path.GetFileName(filePath), File.ReadAllText(filePath));
+                            }
+                            catch { continue; }
                             if (Path.GetExtension(filePath).Equals(".brk", StringComparison.OrdinalIgnoreCase))
                             {
                                 Task.Run(async () =>
@@ -1328,10 +1335,10 @@ void main(void)
             foreach (var val in quadNormalsX)
             {
 
-                // TransformNormal ignores the translation row. Scaling still changes the normal's
-                // length, which the next line normalises back to unit length for the lighting dot
-                // products.
-                var translated = System.Numerics.Vector3.TransformNormal(val, matrix);
+                // Normals take the inverse transpose of scale and rotation, up to length: the scale
+                // by the products of the other two sizes keeps them upright on a stretched slope.
+                // The next line normalises them back to unit length for the lighting dot products.
+                var translated = System.Numerics.Vector3.TransformNormal(val, System.Numerics.Matrix4x4.CreateScale(Size.Y * Size.Z, Size.X * Size.Z, Size.X * Size.Y) * roll * pitch * yaw);
                 translated = System.Numerics.Vector3.Normalize(translated);
 
 
@@ -2587,7 +2594,7 @@ void main(void)
                 {
                     // X = 1 marks that a tool handle was grabbed, and Y and Z keep the press
                     // position. cameraRender applies the tool only while X is non-zero, and
-                    // releasing the right button resets it to zero.
+                    // releasing the left or right button resets it to zero.
                     mouseClickOrigin = new Vector3(1, x, y);
                 }
 
@@ -2609,6 +2616,7 @@ void main(void)
 
 
                 mouseLeftDown = false;
+                mouseClickOrigin = new Vector3(0, 0, 0);
                 PluginService.runEvent("onMouseLeft", false);
                 PluginService.fireEvent("mouseLeftButtonNoClickThrough", new object[] {false});
 

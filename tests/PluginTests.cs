@@ -14,6 +14,7 @@ public class Plugin
     public static void Main()
     {
         Run(""createCommand"", ""probe"", ""-> a test command"", (Action<string[]>)(args => Run(""writeMessage"", ""probe "" + string.Join("","", args) + "" fov "" + Run(""getGlobalVariable"", ""fovDegrees""), null)));
+        Run(""createCommand"", ""echo"", ""-> a test command"", (Action<string[]>)(args => Run(""writeMessage"", ""echo "" + ((string)Run(""getGlobalVariable"", ""consoleMessages"")).Contains(""fov 90""), null)));
         Run(""onBrickCreated"", (Action<int, object[]>)((id, data) => Run(""writeMessage"", ""created "" + id + "" "" + data[13], null)));
         Run(""listenEvent"", ""Questionaire"", (Action<object[]>)(args => ((Action<bool>)args[4])(true)));
     }
@@ -25,6 +26,13 @@ public class Plugin
 {
     public static event Func<Tuple<string, object[]>, object> OnCommandExecuted;
     public static void Main() { OnCommandExecuted?.Invoke(Tuple.Create(""createCommand"", new object[] { ""unsafe"", """", (Action<string[]>)(a => System.IO.File.Exists(""x"")) })); }
+}";
+
+    const string Thrower = @"
+public class Plugin
+{
+    public static event System.Func<System.Tuple<string, object[]>, object> OnCommandExecuted;
+    public static void Main() { throw new System.InvalidOperationException(""broken on load""); }
 }";
 
     static void Compile(string source, string path)
@@ -41,19 +49,23 @@ public class Plugin
         Directory.CreateDirectory(dir + "UserData/Plugins");
         Compile(Safe, dir + "UserData/Plugins/Probe.dll");
         Compile(Unsafe, dir + "UserData/Plugins/Unsafe.dll");
+        Compile(Thrower, dir + "UserData/Plugins/Thrower.dll");
         var output = new StringWriter();
         TextWriter console = Console.Out;
-        Console.SetOut(output);
+        Console.SetOut(new PluginService.ConsoleRecorder(output));
         try
         {
             PluginService.Initialize();
             Assert.Contains("Unsafe.dll is 'using' unsafe methods", output.ToString());
+            Assert.Contains("Thrower.dll failed to load: broken on load", output.ToString());
             Assert.Contains("1 Plugin(s) loaded", output.ToString());
             Assert.False(ConsoleCommands.PluginCommands.ContainsKey("unsafe"));
 
             Program.FOV = MathF.PI / 2;
             ConsoleCommands.runCommand("/probe one two");
             Assert.Contains("probe one,two fov 90", output.ToString());
+            ConsoleCommands.runCommand("/echo");
+            Assert.Contains("echo True", output.ToString());
 
             Open("p.brk", Header);
             ConsoleCommands.runCommand("/createshape sphere");
