@@ -229,9 +229,10 @@ class UIService
         c = 0;
         foreach (Vector3 normal in normals)
         {
-            // TransformNormal drops the translation. Normalizing again undoes the length change
-            // that a non-uniform Size would cause.
-            Vector3 tnormal = Vector3.TransformNormal(normal, t);
+            // Normals take the inverse transpose of scale and rotation, up to length: the scale by
+            // the products of the other two sizes keeps them upright on a stretched slope.
+            // Normalizing again undoes the length change.
+            Vector3 tnormal = Vector3.TransformNormal(normal, Matrix4x4.CreateScale(Size.Y * Size.Z, Size.X * Size.Z, Size.X * Size.Y) * rotation);
             tnormal = Vector3.Normalize(tnormal);
             viewport.Normals.Add(tnormal);
 
@@ -308,22 +309,25 @@ class UIService
             returnSize = textSizes[id];
             return (returnInt, returnSize);
         }
-        Font font = new(fontName, fontSize);
+        using Font font = new(fontName, fontSize);
         // A 1 by 1 bitmap is enough for measuring. The 1000 by 1000 layout area caps how large the
         // measured bounds can be.
-        Graphics graphics = Graphics.FromImage(new System.Drawing.Bitmap(1, 1));
+        using System.Drawing.Bitmap measureBitmap = new(1, 1);
+        Graphics graphics = Graphics.FromImage(measureBitmap);
         RectangleF layoutArea = new RectangleF(0, 0, 1000, 1000);
-        StringFormat stringFormat = new StringFormat();
+        using StringFormat stringFormat = new StringFormat();
         CharacterRange[] characterRanges = new[] { new CharacterRange(0, text.Length) };
         stringFormat.SetMeasurableCharacterRanges(characterRanges);
         Region[] stringRegions = graphics.MeasureCharacterRanges(text, font, layoutArea, stringFormat);
         RectangleF boundingBox = stringRegions[0].GetBounds(graphics);
+        foreach (Region region in stringRegions) region.Dispose();
         graphics.Dispose();
 
         var textWidth = (int)Math.Ceiling(boundingBox.Width);
         var textHeight = (int)Math.Ceiling(boundingBox.Height);
 
-        System.Drawing.Bitmap bitmap = new(textWidth, textHeight, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+        // An empty text measures 0 wide, and a bitmap needs at least one pixel each way.
+        using System.Drawing.Bitmap bitmap = new(Math.Max(1, textWidth), Math.Max(1, textHeight), System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
         Graphics graphics1 = Graphics.FromImage(bitmap);
   
         if (antialiasing)
@@ -381,9 +385,10 @@ class UIService
 
             // Create a MemoryStream from the byte array
             using (MemoryStream ms = new MemoryStream(pngData))
+            using (System.Drawing.Image image = System.Drawing.Image.FromStream(ms))
             {
-                // Load the image from the MemoryStream
-                return (System.Drawing.Bitmap)System.Drawing.Image.FromStream(ms);
+                // A copy of the image, which does not need the stream that is closed here
+                return new System.Drawing.Bitmap(image);
             }
         }
         catch
@@ -898,7 +903,7 @@ void main(void)
 #version 330 core
 
 uniform vec3 light_direction;
-uniform sampler2D texture;
+uniform sampler2D texSampler;
 uniform bool enable_lighting;
 
 in vec3 normal;
@@ -918,7 +923,7 @@ void main(void)
     float lighting = (enable_lighting ? (ambient + diffuse) : 1.0);
 
 
-    vec3 texColor = texture2D(texture, uv).xyz;
+    vec3 texColor = texture(texSampler, uv).xyz;
     fragment = vec4(color * lighting * texColor, 1.0 - transparency);
 }
 ";
