@@ -897,7 +897,7 @@ namespace OpenGLBrickPile
                     {
                         // "/play" alone throws on the index and plays with one client. Text that
                         // is not a number gives 0 through TryParse.
-                        int.TryParse(match2.Split("play ")[1], out int ClintCount);
+                        int.TryParse(match1.Split("play ")[1], out int ClintCount);
                         NodeHillService.play(ClintCount);
                     }
                     catch
@@ -912,7 +912,7 @@ namespace OpenGLBrickPile
                     try
                     {
                         // Same argument handling as /play, with the second flag passed on.
-                        int.TryParse(match2.Split("playhere ")[1], out int ClintCount);
+                        int.TryParse(match1.Split("playhere ")[1], out int ClintCount);
                         NodeHillService.play(ClintCount,true);
                     }
                     catch
@@ -1081,7 +1081,7 @@ namespace OpenGLBrickPile
                     {
                         try
                         {
-                            string[] args = match1.Split(", ");
+                            string[] args = match1.Split(" ", 2)[1].Split(", ");
                             cl(Color.FromArgb(int.Parse(args[0]), int.Parse(args[1]), int.Parse(args[2])));
                             unselectObjects();
                             

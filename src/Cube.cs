@@ -94,7 +94,8 @@ namespace OpenGLBrickPile
             tempElementsCount = 0;
             for (int i = 0; i < parsedNormals.Count; i++)
             {
-                Vector3 rotatedNormal = Vector3.TransformNormal(parsedNormals[i], transformation);
+                // The inverse transpose of scale and rotation, up to length, as in createOBJ.
+                Vector3 rotatedNormal = Vector3.TransformNormal(parsedNormals[i], Matrix4x4.CreateScale(str.Ysize * str.Zsize, str.Xsize * str.Zsize, str.Xsize * str.Ysize) * rotation);
                 // Ensure the rotated normal is normalized
                 rotatedNormal = Vector3.Normalize(rotatedNormal);
                 MovingNormals.Add(rotatedNormal);
@@ -317,7 +318,8 @@ namespace OpenGLBrickPile
             int globalFace = 0;
             foreach (Vector3 normal in objRepo.Repository[str.RepositoryName+"_Norms"])
             {
-                Vector3 rotatedNormal = Vector3.TransformNormal(normal, transformation);
+                // The inverse transpose of scale and rotation, up to length, as in createOBJ.
+                Vector3 rotatedNormal = Vector3.TransformNormal(normal, Matrix4x4.CreateScale(str.Ysize * str.Zsize, str.Xsize * str.Zsize, str.Xsize * str.Ysize) * rotation);
                 // Ensure the rotated normal is normalized
                 rotatedNormal = Vector3.Normalize(rotatedNormal+(extraOffset ?? new Vector3(0f,0f,0f)));
                 tempNormals.Add(rotatedNormal);
@@ -370,6 +372,8 @@ namespace OpenGLBrickPile
             for (int i = 1; i < Objects.Count; i++) {
                 tempUids.Add(i);
             }
+            // Before the groups are marked, since selectCube clears groupsSelected.
+            selectCube(tempUids, -1, false);
             
             bool aGroupIsSelected = false;
             // Every group index is marked selected, whether or not it has members.
@@ -377,7 +381,6 @@ namespace OpenGLBrickPile
                 groupsSelected.Add(i);
                 aGroupIsSelected = true;
             }
-            selectCube(tempUids, -1, false);
             // Set after selectCube, because selectCube resets AgroupIsSelected to false at its
             // start.
             if (aGroupIsSelected) {Program.AgroupIsSelected = true;};
@@ -534,7 +537,6 @@ namespace OpenGLBrickPile
                         string Shape = objtypestr[23];
                         string Model = objtypestr[24];
 
-                        objCenter += new Vector3(Xpos, Ypos, Zpos);
                         if (Ypos+Ysize/2f > highestY) {highestY = Ypos+Ysize/2;}
                         if (Ypos-Ysize/2f < lowestY) {lowestY = Ypos-Ysize/2;}
                         
@@ -574,10 +576,12 @@ namespace OpenGLBrickPile
                                 LRange
                             );
                         }
-                        // createOBJ may return -1, and such parts are left out of the centre
-                        // count, history and selection. Their positions were already added to
-                        // objCenter, though.
-                        if (objUid != -1) pastedobjectuids.Add(objUid);
+                        // createOBJ may return -1, and such parts are left out of the centre,
+                        // history and selection.
+                        if (objUid != -1) {
+                            pastedobjectuids.Add(objUid);
+                            objCenter += new Vector3(Xpos, Ypos, Zpos);
+                        }
                     }
                 }
                 
@@ -901,9 +905,10 @@ namespace OpenGLBrickPile
             bool dirty = false;
             void update(int uid) {
                 cubeTemplate str = Objects[uid];
-                // A FixedSize part is skipped. Any such part also stops the VBO and light refresh
-                // for the whole call, while the other parts' slots have already been rewritten.
-                if (str.FixedSize) {dirty=true;return;}
+                // A FixedSize part is skipped. The VBO and lights are refreshed when any other part
+                // was resized.
+                if (str.FixedSize) {return;}
+                dirty=true;
                 str.Xsize = newSize.X;
                 str.Ysize = newSize.Y;
                 str.Zsize = newSize.Z;
@@ -924,7 +929,7 @@ namespace OpenGLBrickPile
             }
             
             
-            if (!dirty) {
+            if (dirty) {
                 Program.updateVerticesVBO();
                 LightingService.updateLights();
             }
@@ -934,9 +939,9 @@ namespace OpenGLBrickPile
             bool dirty = false;
             void update(int uid) {
                 cubeTemplate str = Objects[uid];
-                // A Baseplate anywhere in the list stops the VBO upload, though the other parts in
-                // the list were already updated.
-                if (str.Name == "Baseplate") {dirty=true;return;}
+                // A Baseplate is skipped. The VBO is uploaded when any other part was rotated.
+                if (str.Name == "Baseplate") {return;}
+                dirty=true;
                 str.Xrot = newRotation.X;
                 str.Yrot = newRotation.Y;
                 str.Zrot = newRotation.Z;
@@ -956,7 +961,7 @@ namespace OpenGLBrickPile
                 update(singleCubeUid);
             }
             
-            if (!dirty)
+            if (dirty)
                 Program.updateVerticesVBO();
         }
 
@@ -989,8 +994,8 @@ namespace OpenGLBrickPile
                         update(UID, newTransparencyFloat);
                     }
                 }
-            } else if (cubeUID is int singleCubeUid && newTransparency is int newTransparencyInt) {
-                update(singleCubeUid, newTransparencyInt);
+            } else if (cubeUID is int singleCubeUid && newTransparency is int or float) {
+                update(singleCubeUid, Convert.ToSingle(newTransparency));
             }
             if (!dirty)
                 Program.updateTransparenciesVBO();

@@ -23,11 +23,11 @@ namespace OpenGLBrickPile
         }
 
         /// <summary>
-        /// Returns the next free index with an empty team but does not add it to the list.
+        /// Returns the next free index with the default team but does not add it to the list.
         /// </summary>
         public static (int index, teamTemplate team) instanceTeam()
         {
-            return (TeamObjects.Count, default(teamTemplate));
+            return (TeamObjects.Count, defaultTeam);
         }
 
         /// <summary>

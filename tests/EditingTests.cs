@@ -95,6 +95,30 @@ public class EditingTests : GlTest
         Assert.Equal(0.25f, Brick(1).Transparency);
         ConsoleCommands.runCommand("/color 0 128 255");
         Assert.Equal((0, 128, 255), (Brick(1).R, Brick(1).G, Brick(1).B));
+        Cube.selectCube(1);
+        ConsoleCommands.runCommand("/color 0, 255, 0");
+        Assert.Equal((0, 255, 0), (Brick(1).R, Brick(1).G, Brick(1).B));
+    }
+
+    static void FacesAndNormalsAreSquare(List<Vector3> vertices, List<Vector3> normals, int start, int count)
+    {
+        for (int i = start; i < start + count; i += 3)
+        {
+            Assert.Equal(0, Vector3.Dot(normals[i], Vector3.Normalize(vertices[i + 1] - vertices[i])), 3);
+            Assert.Equal(0, Vector3.Dot(normals[i], Vector3.Normalize(vertices[i + 2] - vertices[i])), 3);
+        }
+    }
+
+    [Fact]
+    public void StretchedSlopesKeepTheirNormalsSquareToTheirFaces()
+    {
+        Open("e.brk", Header + "\n0 0 0 8 2 1 1 1 1 1\n\t+SHAPE slope\n");
+        int start = Program.VerticesIdentifierReverse[1], count = objRepo.Repository[Brick(1).RepositoryName + "_Tris"].Count;
+        FacesAndNormalsAreSquare(Program.quadVertices, Program.quadNormals, start, count);
+        Cube.setSize(1, new Vector3(1, 3, 6));
+        FacesAndNormalsAreSquare(Program.quadVertices, Program.quadNormals, start, count);
+        Cube.selectCube(1);
+        FacesAndNormalsAreSquare(Cube.MovingVertices, Cube.MovingNormals, 0, count);
     }
 
     [Fact]

@@ -80,6 +80,8 @@ public class HistoryTests : GlTest
             Assert.Equal(new[] { 1, 2 }, grouped.Single());
             Assert.Equal(0, GroupService.getGroupId(2));
             Assert.Equal(0, Cube.getList()[2].GROUPID);
+            Cube.selectAll();
+            Assert.Equal(new List<int> { 0 }, Cube.groupsSelected);
             Cube.unselectObjects();
             Assert.True(GroupService.selectGroupIfExist(1));
             Assert.Equal(new List<int> { 1, 2 }, Cube.SelectedCubeUIDS);
