@@ -88,7 +88,7 @@ namespace OpenGLBrickPile
 
         static void renderToolHandle(List<Vector3> ResultTriangles, List<Vector3> ResultNormals, float r, float g, float b, Vector3? Rotation, Vector3? Offset, Vector3? multiScale, bool toolSelected, float defaultTransparency = 0.4f)
         {
-            var rotationShit = Rotation ?? new Vector3(0, 0, 0);
+            var handleRotation = Rotation ?? new Vector3(0, 0, 0);
             var counter = 0;
             int toffset = toolVertices.Count;
             int tcount = ResultTriangles.Count;
@@ -96,18 +96,18 @@ namespace OpenGLBrickPile
             // Handle size follows camera distance, so handles keep roughly the same size on
             // screen.
             float magn = magnitude.commonize(magnitude.vectorAbs(Program.CameraPosition - (Program.modelCenter + Program.modelOffset))) / 15;
-            Vector3 scaleMatrix = new Vector3(1, 1, 1) * magn;
-            Matrix4x4 translateCentMatrix = Matrix4x4.CreateScale(scaleMatrix * (multiScale ?? Vector3.One));
+            Vector3 handleScale = new Vector3(1, 1, 1) * magn;
+            Matrix4x4 scaling = Matrix4x4.CreateScale(handleScale * (multiScale ?? Vector3.One));
 
-            Matrix4x4 rotateMatrix = Matrix4x4.CreateRotationX(rotationShit.X * (float)Math.PI / 180) *
-                                    Matrix4x4.CreateRotationZ(rotationShit.Z * (float)Math.PI / 180) *
-                                    Matrix4x4.CreateRotationY(rotationShit.Y * (float)Math.PI / 180);
-            Matrix4x4 translateMatrix = Matrix4x4.CreateTranslation((Offset == null ? new Vector3(0, 0, 0) : Offset ?? Vector3.Zero) + Program.modelCenter);
+            Matrix4x4 rotateMatrix = Matrix4x4.CreateRotationX(handleRotation.X * (float)Math.PI / 180) *
+                                    Matrix4x4.CreateRotationZ(handleRotation.Z * (float)Math.PI / 180) *
+                                    Matrix4x4.CreateRotationY(handleRotation.Y * (float)Math.PI / 180);
+            Matrix4x4 translateMatrix = Matrix4x4.CreateTranslation((Offset ?? Vector3.Zero) + Program.modelCenter);
 
             // Each handle is scaled, posed by its own rotation, placed at its offset from the
             // model centre, then turned with the whole model about that centre, so handles follow
             // the model's current and in-drag rotation.
-            Matrix4x4 translateCenter = translateCentMatrix * rotateMatrix * translateMatrix;
+            Matrix4x4 handleMatrix = scaling * rotateMatrix * translateMatrix;
 
             Matrix4x4 modelTM = Matrix4x4.CreateTranslation(-Program.modelCenter);
             Matrix4x4 modelRM = Matrix4x4.CreateRotationX(Program.modelRotation.X * (float)Math.PI / 180) *
@@ -119,11 +119,11 @@ namespace OpenGLBrickPile
 
             Matrix4x4 modelTM2 = Matrix4x4.CreateTranslation(Program.modelCenter);
 
-            translateCenter *= modelTM * modelRM * modelTM2;
+            handleMatrix *= modelTM * modelRM * modelTM2;
 
-            foreach (Vector3 Triangle in ResultTriangles)
+            foreach (Vector3 vertex in ResultTriangles)
             {
-                var Vert = Vector3.Transform(Triangle, translateCenter);
+                var Vert = Vector3.Transform(vertex, handleMatrix);
 
                 toolVertices.Add(Vert);
                 toolUVs.Add(new Vector2(0, 0));
@@ -151,7 +151,7 @@ namespace OpenGLBrickPile
             {
                 // Normals use the same matrix without translation and are renormalised, since the
                 // scale would otherwise change their length.
-                var Norm = Vector3.TransformNormal(Normal, translateCenter);
+                var Norm = Vector3.TransformNormal(Normal, handleMatrix);
                 Norm = Vector3.Normalize(Norm);
                 toolNormals.Add(Norm);
             }
@@ -175,10 +175,10 @@ namespace OpenGLBrickPile
         {
             // Group ids are prepended with a trailing comma, so two groups 3 then 7 give "7,3,".
             // An empty selection gives an empty string.
-            string StuffStringOrSomething = "";
+            string groupIds = "";
             foreach (var group in Cube.groupsSelected)
             {
-                StuffStringOrSomething = group.ToString()+","+StuffStringOrSomething;
+                groupIds = group.ToString()+","+groupIds;
             }
 
             if (Program.selectedTool == "Positioner" && toolWeight != 0)
@@ -194,8 +194,8 @@ namespace OpenGLBrickPile
 
                 // Undo and redo hold the same six slots: centre, scale, offset, scale delta,
                 // rotation delta and the selected group list, with the deltas negated for undo.
-                List<object> undo = new List<object>() { Program.modelCenter + Program.modelOffset, Vector3.One, Program.originModelOffset - Program.modelOffset, Vector3.Zero, Vector3.Zero, StuffStringOrSomething };
-                List<object> redo = new List<object>() { Program.modelCenter, Vector3.One, Program.modelOffset - Program.originModelOffset, Vector3.Zero, Vector3.Zero, StuffStringOrSomething };
+                List<object> undo = new List<object>() { Program.modelCenter + Program.modelOffset, Vector3.One, Program.originModelOffset - Program.modelOffset, Vector3.Zero, Vector3.Zero, groupIds };
+                List<object> redo = new List<object>() { Program.modelCenter, Vector3.One, Program.modelOffset - Program.originModelOffset, Vector3.Zero, Vector3.Zero, groupIds };
 
                 HistoryService.writeHistory("History", Cube.SelectedCubeUIDS, "matrixOffset", undo, redo);
             }
@@ -205,8 +205,8 @@ namespace OpenGLBrickPile
                 var oldModelScale = Program.modelScale;
 
                 Cube.matrixOffset(Cube.SelectedCubeUIDS, Program.modelCenter, Program.modelScale, Program.modelOffset - Program.originModelOffset, (Program.modelScaleOffset - Program.originScaleOffset) * Program.modelScale, null, isLastAction);
-                List<object> undo = new List<object>() { Program.modelCenter + Program.modelOffset, oldModelScale * Program.modelScaleOffset, Program.originModelOffset - Program.modelOffset, (Program.originScaleOffset - Program.modelScaleOffset) * Program.modelScale, Vector3.Zero, StuffStringOrSomething };
-                List<object> redo = new List<object>() { Program.modelCenter, oldModelScale, Program.modelOffset - Program.originModelOffset, (Program.modelScaleOffset - Program.originScaleOffset) * Program.modelScale, Vector3.Zero, StuffStringOrSomething };
+                List<object> undo = new List<object>() { Program.modelCenter + Program.modelOffset, oldModelScale * Program.modelScaleOffset, Program.originModelOffset - Program.modelOffset, (Program.originScaleOffset - Program.modelScaleOffset) * Program.modelScale, Vector3.Zero, groupIds };
+                List<object> redo = new List<object>() { Program.modelCenter, oldModelScale, Program.modelOffset - Program.originModelOffset, (Program.modelScaleOffset - Program.originScaleOffset) * Program.modelScale, Vector3.Zero, groupIds };
 
                 HistoryService.writeHistory("History", Cube.SelectedCubeUIDS, "matrixOffset", undo, redo);
 
@@ -221,10 +221,10 @@ namespace OpenGLBrickPile
             {
                 // Rotation pivots on the moved centre, so both history entries and the applied
                 // change use modelCenter + modelOffset.
-                List<object> undo = new List<object>() { Program.modelCenter + Program.modelOffset, Vector3.One, Vector3.Zero, Vector3.Zero, Program.originRotationOffset - Program.modelRotationOffset, StuffStringOrSomething };
-                List<object> redo = new List<object>() { Program.modelCenter + Program.modelOffset, Vector3.One, Vector3.Zero, Vector3.Zero, Program.modelRotationOffset - Program.originRotationOffset, StuffStringOrSomething };
+                List<object> undo = new List<object>() { Program.modelCenter + Program.modelOffset, Vector3.One, Vector3.Zero, Vector3.Zero, Program.originRotationOffset - Program.modelRotationOffset, groupIds };
+                List<object> redo = new List<object>() { Program.modelCenter + Program.modelOffset, Vector3.One, Vector3.Zero, Vector3.Zero, Program.modelRotationOffset - Program.originRotationOffset, groupIds };
 
-                Cube.matrixOffset(Cube.SelectedCubeUIDS, Program.modelCenter + Program.modelOffset, null, null, null, Program.modelRotationOffset - Program.originRotationOffset, isLastAction, StuffStringOrSomething);
+                Cube.matrixOffset(Cube.SelectedCubeUIDS, Program.modelCenter + Program.modelOffset, null, null, null, Program.modelRotationOffset - Program.originRotationOffset, isLastAction, groupIds);
 
                 HistoryService.writeHistory("History", Cube.SelectedCubeUIDS, "matrixOffset", undo, redo);
             }
@@ -253,8 +253,8 @@ namespace OpenGLBrickPile
         {
             if (Program.selectedTool == "Positioner" && toolWeight != 0)
             {
-                Vector3 ogVec = Program.pointToRealWorld(xO, yO);
-                Vector3 NewofVec = Program.pointToRealWorld(x, y);
+                Vector3 startRay = Program.pointToRealWorld(xO, yO);
+                Vector3 currentRay = Program.pointToRealWorld(x, y);
 
                 float scaler = (float)magnitude.from3D(Program.CameraPosition, Program.modelCenter + Program.modelOffset);
 
@@ -262,89 +262,85 @@ namespace OpenGLBrickPile
                 // come first, toolWeight vertices each, so with toolWeight 120 a pick at 250 gives
                 // 250/120 = 2, the positive-Y arrow. Picks past the arrows give 6 or more and move
                 // nothing here.
-                int index1 = (int)Math.Floor((decimal)selectedToolIndex / (decimal)toolWeight);
+                int handleIndex = (int)Math.Floor((decimal)selectedToolIndex / (decimal)toolWeight);
                 var squareWeight = objRepo.Repository["Positioner_Square_Tris"];
                 // The three planar squares follow the six arrows in the vertex list, so the arrow
                 // block (toolWeight * 6) is subtracted first. With toolWeight 120 and 40 square
                 // vertices, index 760 gives (760-720)/40 = 1, the XZ square. An arrow pick gives a
                 // negative result and matches no square.
-                int index2 = (int)Math.Floor((decimal)(selectedToolIndex - (toolWeight * 6)) / (decimal)squareWeight.Count);
+                int squareIndex = (int)Math.Floor((decimal)(selectedToolIndex - (toolWeight * 6)) / (decimal)squareWeight.Count);
 
                 // The drag is measured from the pointer-down point and scaled by camera distance,
                 // so the same mouse travel moves farther when zoomed out. Snapping is applied per
                 // axis after adding the drag-start value.
-                float xx = studSnap((NewofVec * scaler).X - (ogVec * scaler).X + OriginCamera.X);
-                float yy = studSnap((NewofVec * scaler).Y - (ogVec * scaler).Y + OriginCamera.Y);
-                float zz = studSnap((NewofVec * scaler).Z - (ogVec * scaler).Z + OriginCamera.Z);
+                float xx = studSnap((currentRay * scaler).X - (startRay * scaler).X + OriginCamera.X);
+                float yy = studSnap((currentRay * scaler).Y - (startRay * scaler).Y + OriginCamera.Y);
+                float zz = studSnap((currentRay * scaler).Z - (startRay * scaler).Z + OriginCamera.Z);
 
                 Vector3 RotateVector = Program.modelRotation+Program.modelRotationOffset;
                 Matrix4x4 rotationMatrix = Matrix4x4.CreateRotationX(RotateVector.X * (float)Math.PI / 180) *
                                             Matrix4x4.CreateRotationZ(RotateVector.Z * (float)Math.PI / 180) *
                                             Matrix4x4.CreateRotationY(RotateVector.Y * (float)Math.PI / 180);
-                Matrix4x4 rotateMe = Matrix4x4.CreateRotationX(RotateVector.X * (float)Math.PI / 180)  *
+                Matrix4x4 toModelFrame = Matrix4x4.CreateRotationX(RotateVector.X * (float)Math.PI / 180)  *
                                         Matrix4x4.CreateRotationZ(RotateVector.Z * (float)Math.PI / 180) *
                                         Matrix4x4.CreateRotationY(-RotateVector.Y * (float)Math.PI / 180);
 
-                Matrix4x4 thingy = rotationMatrix;
-                Matrix4x4 thingy2 = rotateMe;
 
                 // The snapped world-space drag is brought into the model's rotated frame so it can
                 // be clipped to one or two local axes, then taken back out by the rotation matrix
                 // below.
-                Vector3 vector3 = Vector3.Transform((new Vector3(xx, yy, zz)), thingy2);
+                Vector3 localDrag = Vector3.Transform((new Vector3(xx, yy, zz)), toModelFrame);
 
-                if (index2 == 0)
-                    { Program.modelOffset = OriginOffset + Vector3.Transform((new Vector3((vector3.X), (vector3.Y), 0)), thingy); }
-                else if (index2 == 1)
-                    { Program.modelOffset = OriginOffset + Vector3.Transform((new Vector3((vector3.X), 0, (vector3.Z))), thingy); }
-                else if (index2 == 2)
-                    { Program.modelOffset = OriginOffset + Vector3.Transform((new Vector3(0, (vector3.Y), (vector3.Z))), thingy); }
+                if (squareIndex == 0)
+                    { Program.modelOffset = OriginOffset + Vector3.Transform((new Vector3((localDrag.X), (localDrag.Y), 0)), rotationMatrix); }
+                else if (squareIndex == 1)
+                    { Program.modelOffset = OriginOffset + Vector3.Transform((new Vector3((localDrag.X), 0, (localDrag.Z))), rotationMatrix); }
+                else if (squareIndex == 2)
+                    { Program.modelOffset = OriginOffset + Vector3.Transform((new Vector3(0, (localDrag.Y), (localDrag.Z))), rotationMatrix); }
                 
                 // Arrow checks run after the square checks and overwrite modelOffset, but an arrow
                 // pick and a square pick never hold at once, so only one branch takes effect.
-                if (index1 == 0 || index1 == 1)
-                    { Program.modelOffset = OriginOffset + Vector3.Transform((new Vector3((vector3.X), 0, 0)), thingy); }
-                if (index1 == 2 || index1 == 3)
-                    { Program.modelOffset = OriginOffset + Vector3.Transform((new Vector3(0, (vector3.Y), 0)), thingy); }
-                if (index1 == 4 || index1 == 5)
-                    { Program.modelOffset = OriginOffset + Vector3.Transform((new Vector3(0, 0, (vector3.Z))), thingy); }
+                if (handleIndex == 0 || handleIndex == 1)
+                    { Program.modelOffset = OriginOffset + Vector3.Transform((new Vector3((localDrag.X), 0, 0)), rotationMatrix); }
+                if (handleIndex == 2 || handleIndex == 3)
+                    { Program.modelOffset = OriginOffset + Vector3.Transform((new Vector3(0, (localDrag.Y), 0)), rotationMatrix); }
+                if (handleIndex == 4 || handleIndex == 5)
+                    { Program.modelOffset = OriginOffset + Vector3.Transform((new Vector3(0, 0, (localDrag.Z))), rotationMatrix); }
             }
             else if (Program.selectedTool == "Scaler" && toolWeight != 0)
             {
-                Vector3 ogVec = Program.pointToRealWorld(xO, yO);
-                Vector3 NewofVec = Program.pointToRealWorld(x, y);
+                Vector3 startRay = Program.pointToRealWorld(xO, yO);
+                Vector3 currentRay = Program.pointToRealWorld(x, y);
 
                 float scaler = (float)magnitude.from3D(Program.CameraPosition, Program.modelCenter + Program.modelOffset);
 
-                int index1 = (int)Math.Floor((decimal)selectedToolIndex / (decimal)toolWeight);
+                int handleIndex = (int)Math.Floor((decimal)selectedToolIndex / (decimal)toolWeight);
 
-                float xx = studSnap((NewofVec * scaler).X - (ogVec * scaler).X + OriginCamera.X);
-                float yy = studSnap((NewofVec * scaler).Y - (ogVec * scaler).Y + OriginCamera.Y);
-                float zz = studSnap((NewofVec * scaler).Z - (ogVec * scaler).Z + OriginCamera.Z);
+                float xx = studSnap((currentRay * scaler).X - (startRay * scaler).X + OriginCamera.X);
+                float yy = studSnap((currentRay * scaler).Y - (startRay * scaler).Y + OriginCamera.Y);
+                float zz = studSnap((currentRay * scaler).Z - (startRay * scaler).Z + OriginCamera.Z);
 
                 Vector3 RotateVector = Program.modelRotation+Program.modelRotationOffset;
                 Matrix4x4 rotationMatrix = Matrix4x4.CreateRotationX(RotateVector.X * (float)Math.PI / 180) *
                                             Matrix4x4.CreateRotationZ(RotateVector.Z * (float)Math.PI / 180) *
                                             Matrix4x4.CreateRotationY(RotateVector.Y * (float)Math.PI / 180);
-                Matrix4x4 rotateMe = Matrix4x4.CreateRotationX(RotateVector.X * (float)Math.PI / 180)  *
+                Matrix4x4 toModelFrame = Matrix4x4.CreateRotationX(RotateVector.X * (float)Math.PI / 180)  *
                                         Matrix4x4.CreateRotationZ(RotateVector.Z * (float)Math.PI / 180) *
                                         Matrix4x4.CreateRotationY(-RotateVector.Y * (float)Math.PI / 180);
 
-                Matrix4x4 thingy2 = rotateMe;
-
-                Vector3 vector3 = Vector3.Transform((new Vector3(xx, yy, zz)), thingy2);
+                Vector3 localDrag = Vector3.Transform((new Vector3(xx, yy, zz)), toModelFrame);
 
                 // Zero scale components are nudged to a small value so the divisions below cannot
                 // divide by zero.
-                Vector3 SCALE = Program.modelScale;
-                if (SCALE.X == 0)
-                    { SCALE.X = 0.0001f; }
-                if (SCALE.Y == 0)
-                    { SCALE.Y = 0.0001f; }
-                if (SCALE.Z == 0)
-                    { SCALE.Z = 0.0001f; }
+                Vector3 scale = Program.modelScale;
+                if (scale.X == 0)
+                    { scale.X = 0.0001f; }
+                if (scale.Y == 0)
+                    { scale.Y = 0.0001f; }
+                if (scale.Z == 0)
+                    { scale.Z = 0.0001f; }
 
-                var shit = new Vector3(0, 0, 0);
+                var scaleChange = new Vector3(0, 0, 0);
                 var ctrlDown = KeyboardService.isKeyDown("Left Ctrl");
                 // A sole selected UID of 0 is treated as a group, forcing symmetric
                 // (centre-anchored) scaling.
@@ -353,112 +349,112 @@ namespace OpenGLBrickPile
                     ctrlDown = true;
                     Program.AgroupIsSelected = true;
                 }
-                if (index1 == 0)
+                if (handleIndex == 0)
                 {
                     // A single loose cube scales along the dragged axis only; any multi-selection
                     // or group scales uniformly so parts keep their proportions.
                     if (Cube.SelectedCubeUIDS.Count <= 1 && Cube.groupsSelected.Count == 0 && !Program.AgroupIsSelected)
-                        { shit = new Vector3(vector3.X / SCALE.X , 0, 0); }
+                        { scaleChange = new Vector3(localDrag.X / scale.X , 0, 0); }
                     else
-                        { shit = new Vector3(vector3.X / SCALE.X, vector3.X / SCALE.X, vector3.X / SCALE.X); }
+                        { scaleChange = new Vector3(localDrag.X / scale.X, localDrag.X / scale.X, localDrag.X / scale.X); }
                     // Without Ctrl the opposite face stays put: the centre moves by half the size
                     // change along the rotated axis. With Ctrl the size change is doubled and the
                     // centre stays, so both faces move.
                     if (!ctrlDown)
                     {
-                        Program.modelScaleOffset = OriginScaleOffset + shit;
-                        // For example SCALE.X 4 and a scale offset rise of 0.5 gives a 2-unit
+                        Program.modelScaleOffset = OriginScaleOffset + scaleChange;
+                        // For example scale.X 4 and a scale offset rise of 0.5 gives a 2-unit
                         // growth, so the centre shifts 1 unit toward the dragged face.
-                        float diff = (Program.modelScaleOffset.X - OriginScaleOffset.X) * SCALE.X / 2;
+                        float diff = (Program.modelScaleOffset.X - OriginScaleOffset.X) * scale.X / 2;
                         Program.modelOffset = OriginOffset + Vector3.Transform(new Vector3(diff, 0, 0), rotationMatrix);
                     }
                     else
-                        { Program.modelScaleOffset = OriginScaleOffset + (shit*2); }
+                        { Program.modelScaleOffset = OriginScaleOffset + (scaleChange*2); }
                 }
-                if (index1 == 1)
+                if (handleIndex == 1)
                 {
                     if (Cube.SelectedCubeUIDS.Count <= 1 && Cube.groupsSelected.Count == 0 && !Program.AgroupIsSelected)
-                        { shit = new Vector3(vector3.X / SCALE.X , 0, 0); }
+                        { scaleChange = new Vector3(localDrag.X / scale.X , 0, 0); }
                     else
-                        { shit = new Vector3(vector3.X / SCALE.X, vector3.X / SCALE.X, vector3.X / SCALE.X); }
+                        { scaleChange = new Vector3(localDrag.X / scale.X, localDrag.X / scale.X, localDrag.X / scale.X); }
                     if (!ctrlDown)
                     {
                         // Negative-side handles subtract, so dragging outward along -X still grows
                         // the model.
-                        Program.modelScaleOffset = OriginScaleOffset - shit;
-                        float diff = (Program.modelScaleOffset.X - OriginScaleOffset.X) * SCALE.X / 2;
+                        Program.modelScaleOffset = OriginScaleOffset - scaleChange;
+                        float diff = (Program.modelScaleOffset.X - OriginScaleOffset.X) * scale.X / 2;
                         Program.modelOffset = OriginOffset - Vector3.Transform(new Vector3(diff, 0, 0), rotationMatrix);
                     }
                     else
-                        { Program.modelScaleOffset = OriginScaleOffset - (shit*2); }
+                        { Program.modelScaleOffset = OriginScaleOffset - (scaleChange*2); }
                 }
-                if (index1 == 2)
+                if (handleIndex == 2)
                 {
                     if (Cube.SelectedCubeUIDS.Count <= 1 && Cube.groupsSelected.Count == 0 && !Program.AgroupIsSelected)
-                        { shit = new Vector3(0, vector3.Y / SCALE.Y, 0); }
+                        { scaleChange = new Vector3(0, localDrag.Y / scale.Y, 0); }
                     else
-                        { shit = new Vector3(vector3.Y / SCALE.Y, vector3.Y / SCALE.Y, vector3.Y / SCALE.Y); }
+                        { scaleChange = new Vector3(localDrag.Y / scale.Y, localDrag.Y / scale.Y, localDrag.Y / scale.Y); }
                     if (!ctrlDown)
                     {
-                        Program.modelScaleOffset = OriginScaleOffset + shit;
-                        float diff = (Program.modelScaleOffset.Y - OriginScaleOffset.Y) * SCALE.Y / 2;
+                        Program.modelScaleOffset = OriginScaleOffset + scaleChange;
+                        float diff = (Program.modelScaleOffset.Y - OriginScaleOffset.Y) * scale.Y / 2;
                         Program.modelOffset = OriginOffset + Vector3.Transform(new Vector3(0, diff, 0), rotationMatrix);
                     }
                     else
-                        { Program.modelScaleOffset = OriginScaleOffset + (shit*2); }
+                        { Program.modelScaleOffset = OriginScaleOffset + (scaleChange*2); }
                 }
-                if (index1 == 3)
+                if (handleIndex == 3)
                 {
                     if (Cube.SelectedCubeUIDS.Count <= 1 && Cube.groupsSelected.Count == 0 && !Program.AgroupIsSelected)
-                        { shit = new Vector3(0, vector3.Y / SCALE.Y, 0); }
+                        { scaleChange = new Vector3(0, localDrag.Y / scale.Y, 0); }
                     else
-                        { shit = new Vector3(vector3.Y / SCALE.Y, vector3.Y / SCALE.Y, vector3.Y / SCALE.Y); }
+                        { scaleChange = new Vector3(localDrag.Y / scale.Y, localDrag.Y / scale.Y, localDrag.Y / scale.Y); }
                     if (!ctrlDown)
                     {
-                        Program.modelScaleOffset = OriginScaleOffset - (shit);
-                        float diff = (Program.modelScaleOffset.Y - OriginScaleOffset.Y) * SCALE.Y / 2;
+                        Program.modelScaleOffset = OriginScaleOffset - (scaleChange);
+                        float diff = (Program.modelScaleOffset.Y - OriginScaleOffset.Y) * scale.Y / 2;
                         Program.modelOffset = OriginOffset - Vector3.Transform(new Vector3(0, diff, 0), rotationMatrix);
                     }
                     else
-                        { Program.modelScaleOffset = OriginScaleOffset - (shit*2); }
+                        { Program.modelScaleOffset = OriginScaleOffset - (scaleChange*2); }
                 }
-                if (index1 == 4)
+                if (handleIndex == 4)
                 {
                     if (Cube.SelectedCubeUIDS.Count <= 1 && Cube.groupsSelected.Count == 0 && !Program.AgroupIsSelected)
-                        { shit = new Vector3(0, 0, vector3.Z / SCALE.Z); }
+                        { scaleChange = new Vector3(0, 0, localDrag.Z / scale.Z); }
                     else
-                        { shit = new Vector3(vector3.Z / SCALE.Z, vector3.Z / SCALE.Z, vector3.Z / SCALE.Z); }
+                        { scaleChange = new Vector3(localDrag.Z / scale.Z, localDrag.Z / scale.Z, localDrag.Z / scale.Z); }
                     if (!ctrlDown)
                     {
-                        Program.modelScaleOffset = OriginScaleOffset + (shit);
-                        float diff = (Program.modelScaleOffset.Z - OriginScaleOffset.Z) * SCALE.Z / 2;
+                        Program.modelScaleOffset = OriginScaleOffset + (scaleChange);
+                        float diff = (Program.modelScaleOffset.Z - OriginScaleOffset.Z) * scale.Z / 2;
                         Program.modelOffset = OriginOffset + Vector3.Transform(new Vector3(0, 0, diff), rotationMatrix);
                     }
                     else
-                        { Program.modelScaleOffset = OriginScaleOffset + (shit*2); }
+                        { Program.modelScaleOffset = OriginScaleOffset + (scaleChange*2); }
                 }
-                if (index1 == 5)
+                if (handleIndex == 5)
                 {
                     if (Cube.SelectedCubeUIDS.Count <= 1 && Cube.groupsSelected.Count == 0 && !Program.AgroupIsSelected)
-                        { shit = new Vector3(0, 0, vector3.Z / SCALE.Z); }
+                        { scaleChange = new Vector3(0, 0, localDrag.Z / scale.Z); }
                     else
-                        { shit = new Vector3(vector3.Z / SCALE.Z, vector3.Z / SCALE.Z, vector3.Z / SCALE.Z); }
+                        { scaleChange = new Vector3(localDrag.Z / scale.Z, localDrag.Z / scale.Z, localDrag.Z / scale.Z); }
                     if (!ctrlDown)
                     {
-                        Program.modelScaleOffset = OriginScaleOffset - (shit);
-                        float diff = (Program.modelScaleOffset.Z - OriginScaleOffset.Z) * SCALE.Z / 2;
+                        Program.modelScaleOffset = OriginScaleOffset - (scaleChange);
+                        float diff = (Program.modelScaleOffset.Z - OriginScaleOffset.Z) * scale.Z / 2;
                         Program.modelOffset = OriginOffset - Vector3.Transform(new Vector3(0, 0, diff), rotationMatrix);
                     }
                     else
-                        { Program.modelScaleOffset = OriginScaleOffset - (shit*2); }
+                        { Program.modelScaleOffset = OriginScaleOffset - (scaleChange*2); }
                 }
             }
             else if (Program.selectedTool == "Rotator" && toolWeight > 0)
             {
-                Vector3 ogVec = Program.pointToRealWorld(xO, yO);
-                Vector3 NewofVec = Program.pointToRealWorld(x, y);
+                Vector3 startRay = Program.pointToRealWorld(xO, yO);
+                Vector3 currentRay = Program.pointToRealWorld(x, y);
 
-                int index1 = (int)Math.Floor((decimal)selectedToolIndex / (decimal)toolWeight);
+                int handleIndex = (int)Math.Floor((decimal)selectedToolIndex / (decimal)toolWeight);
 
                 // Only horizontal mouse travel drives rotation: half a degree per pixel, then
                 // snapped. For example a 40 px drag gives 20, which snaps up to 30 with 15-degree
@@ -467,11 +463,11 @@ namespace OpenGLBrickPile
 
                 // Each step is taken modulo 360 and added to the rotation held at drag start, so
                 // repeated drags do not accumulate error from earlier frames.
-                if (index1 == 0)
+                if (handleIndex == 0)
                     { Program.modelRotationOffset = Program.originRotationOffset - magnitude.vectorFmod(tX * Vector3.UnitY, 360); }
-                if (index1 == 1)
+                if (handleIndex == 1)
                     { Program.modelRotationOffset = Program.originRotationOffset + magnitude.vectorFmod(tX * Vector3.UnitX, 360); }
-                if (index1 == 2)
+                if (handleIndex == 2)
                     { Program.modelRotationOffset = Program.originRotationOffset + magnitude.vectorFmod(tX * Vector3.UnitZ, 360); }
             }
         }
@@ -486,27 +482,27 @@ namespace OpenGLBrickPile
                 var squareTris = objRepo.Repository["Positioner_Square_Tris"];
                 var squareNorms = objRepo.Repository["Positioner_Square_Norms"];
 
-                int index1 = (int)Math.Floor((decimal)selectedToolIndex / (decimal)toolWeight);
+                int handleIndex = (int)Math.Floor((decimal)selectedToolIndex / (decimal)toolWeight);
 
                 // Handle order must match the index decoding in apply: 0/1 are +X/-X, 2/3 are
                 // +Y/-Y, 4/5 are +Z/-Z, then the XY, XZ and YZ squares. Each arrow sits on the
                 // face of the scaled bounds, half the scaled size from the centre.
-                renderToolHandle(ResultTriangles, ResultNormals, 255, 0, 0, new Vector3(0, 0, 0), new Vector3(Program.modelScale.X * Program.modelScaleOffset.X / 2, 0, 0), null, index1 == 0);
-                renderToolHandle(ResultTriangles, ResultNormals, 255, 0, 0, new Vector3(0, 180, 0), new Vector3(-Program.modelScale.X * Program.modelScaleOffset.X / 2, 0, 0), null, index1 == 1);
-                renderToolHandle(ResultTriangles, ResultNormals, 0, 255, 0, new Vector3(0, 0, 90), new Vector3(0, Program.modelScale.Y * Program.modelScaleOffset.Y / 2, 0), null, index1 == 2);
-                renderToolHandle(ResultTriangles, ResultNormals, 0, 255, 0, new Vector3(0, 0, -90), new Vector3(0, -Program.modelScale.Y * Program.modelScaleOffset.Y / 2, 0), null, index1 == 3);
-                renderToolHandle(ResultTriangles, ResultNormals, 0, 0, 255, new Vector3(0, -90, 0), new Vector3(0, 0, Program.modelScale.Z * Program.modelScaleOffset.Z / 2), null, index1 == 4);
-                renderToolHandle(ResultTriangles, ResultNormals, 0, 0, 255, new Vector3(0, 90, 0), new Vector3(0, 0, -Program.modelScale.Z * Program.modelScaleOffset.Z / 2), null, index1 == 5);
+                renderToolHandle(ResultTriangles, ResultNormals, 255, 0, 0, new Vector3(0, 0, 0), new Vector3(Program.modelScale.X * Program.modelScaleOffset.X / 2, 0, 0), null, handleIndex == 0);
+                renderToolHandle(ResultTriangles, ResultNormals, 255, 0, 0, new Vector3(0, 180, 0), new Vector3(-Program.modelScale.X * Program.modelScaleOffset.X / 2, 0, 0), null, handleIndex == 1);
+                renderToolHandle(ResultTriangles, ResultNormals, 0, 255, 0, new Vector3(0, 0, 90), new Vector3(0, Program.modelScale.Y * Program.modelScaleOffset.Y / 2, 0), null, handleIndex == 2);
+                renderToolHandle(ResultTriangles, ResultNormals, 0, 255, 0, new Vector3(0, 0, -90), new Vector3(0, -Program.modelScale.Y * Program.modelScaleOffset.Y / 2, 0), null, handleIndex == 3);
+                renderToolHandle(ResultTriangles, ResultNormals, 0, 0, 255, new Vector3(0, -90, 0), new Vector3(0, 0, Program.modelScale.Z * Program.modelScaleOffset.Z / 2), null, handleIndex == 4);
+                renderToolHandle(ResultTriangles, ResultNormals, 0, 0, 255, new Vector3(0, 90, 0), new Vector3(0, 0, -Program.modelScale.Z * Program.modelScaleOffset.Z / 2), null, handleIndex == 5);
 
                 // Same decoding as in apply, so the square under the pointer is drawn highlighted.
-                int index2 = (int)Math.Floor((decimal)(selectedToolIndex - (toolWeight * 6)) / (decimal)squareTris.Count);
+                int squareIndex = (int)Math.Floor((decimal)(selectedToolIndex - (toolWeight * 6)) / (decimal)squareTris.Count);
 
                 var x = new Vector3(Program.modelScale.X * Program.modelScaleOffset.X / 2, Program.modelScale.Y * Program.modelScaleOffset.Y / 2, 0);
                 var y = new Vector3(-Program.modelScale.X * Program.modelScaleOffset.X / 2, 0, Program.modelScale.Z * Program.modelScaleOffset.Z / 2);
                 var z = new Vector3(0, Program.modelScale.Y * Program.modelScaleOffset.Y / 2, Program.modelScale.Z * Program.modelScaleOffset.Z / 2);
-                renderToolHandle(squareTris, squareNorms, 255, 0, 0, new Vector3(0, 0, 0), x, new Vector3(0.7f, 0.7f, 0.7f), index2 == 0, 0.6f);
-                renderToolHandle(squareTris, squareNorms, 0, 255, 0, new Vector3(-90, 0, 0), y, new Vector3(0.7f, 0.7f, 0.7f), index2 == 1, 0.6f);
-                renderToolHandle(squareTris, squareNorms, 0, 0, 255, new Vector3(0, -90, 0), -z, new Vector3(0.7f, 0.7f, 0.7f), index2 == 2, 0.6f);
+                renderToolHandle(squareTris, squareNorms, 255, 0, 0, new Vector3(0, 0, 0), x, new Vector3(0.7f, 0.7f, 0.7f), squareIndex == 0, 0.6f);
+                renderToolHandle(squareTris, squareNorms, 0, 255, 0, new Vector3(-90, 0, 0), y, new Vector3(0.7f, 0.7f, 0.7f), squareIndex == 1, 0.6f);
+                renderToolHandle(squareTris, squareNorms, 0, 0, 255, new Vector3(0, -90, 0), -z, new Vector3(0.7f, 0.7f, 0.7f), squareIndex == 2, 0.6f);
                 // The tool buffer is cleared after rebuilding the lists, so the next draw uploads
                 // the new handle geometry.
                 Program.clearToolsVBO();
@@ -517,16 +513,16 @@ namespace OpenGLBrickPile
                 var ResultTriangles = objRepo.Repository["Scaler_Tris"];
                 var ResultNormals = objRepo.Repository["Scaler_Norms"];
 
-                int index1 = (int)Math.Floor((decimal)selectedToolIndex / (decimal)toolWeight);
+                int handleIndex = (int)Math.Floor((decimal)selectedToolIndex / (decimal)toolWeight);
 
                 // Scaler handles use the same slot order as the positioner arrows so apply reads
-                // index1 the same way for both tools.
-                renderToolHandle(ResultTriangles, ResultNormals, 255, 0, 0, new Vector3(0, 0, 0), new Vector3(Program.modelScale.X * Program.modelScaleOffset.X / 2, 0, 0), null, index1 == 0);
-                renderToolHandle(ResultTriangles, ResultNormals, 255, 0, 0, new Vector3(0, 180, 0), new Vector3(-Program.modelScale.X * Program.modelScaleOffset.X / 2, 0, 0), null, index1 == 1);
-                renderToolHandle(ResultTriangles, ResultNormals, 0, 255, 0, new Vector3(0, 0, 90), new Vector3(0, Program.modelScale.Y * Program.modelScaleOffset.Y / 2, 0), null, index1 == 2);
-                renderToolHandle(ResultTriangles, ResultNormals, 0, 255, 0, new Vector3(0, 0, -90), new Vector3(0, -Program.modelScale.Y * Program.modelScaleOffset.Y / 2, 0), null, index1 == 3);
-                renderToolHandle(ResultTriangles, ResultNormals, 0, 0, 255, new Vector3(0, -90, 0), new Vector3(0, 0, Program.modelScale.Z * Program.modelScaleOffset.Z / 2), null, index1 == 4);
-                renderToolHandle(ResultTriangles, ResultNormals, 0, 0, 255, new Vector3(0, 90, 0), new Vector3(0, 0, -Program.modelScale.Z * Program.modelScaleOffset.Z / 2), null, index1 == 5);
+                // handleIndex the same way for both tools.
+                renderToolHandle(ResultTriangles, ResultNormals, 255, 0, 0, new Vector3(0, 0, 0), new Vector3(Program.modelScale.X * Program.modelScaleOffset.X / 2, 0, 0), null, handleIndex == 0);
+                renderToolHandle(ResultTriangles, ResultNormals, 255, 0, 0, new Vector3(0, 180, 0), new Vector3(-Program.modelScale.X * Program.modelScaleOffset.X / 2, 0, 0), null, handleIndex == 1);
+                renderToolHandle(ResultTriangles, ResultNormals, 0, 255, 0, new Vector3(0, 0, 90), new Vector3(0, Program.modelScale.Y * Program.modelScaleOffset.Y / 2, 0), null, handleIndex == 2);
+                renderToolHandle(ResultTriangles, ResultNormals, 0, 255, 0, new Vector3(0, 0, -90), new Vector3(0, -Program.modelScale.Y * Program.modelScaleOffset.Y / 2, 0), null, handleIndex == 3);
+                renderToolHandle(ResultTriangles, ResultNormals, 0, 0, 255, new Vector3(0, -90, 0), new Vector3(0, 0, Program.modelScale.Z * Program.modelScaleOffset.Z / 2), null, handleIndex == 4);
+                renderToolHandle(ResultTriangles, ResultNormals, 0, 0, 255, new Vector3(0, 90, 0), new Vector3(0, 0, -Program.modelScale.Z * Program.modelScaleOffset.Z / 2), null, handleIndex == 5);
                 Program.clearToolsVBO();
             }
             else if (Program.selectedTool == "Rotator" && toolWeight > 0)
@@ -535,12 +531,12 @@ namespace OpenGLBrickPile
                 var ResultTriangles = objRepo.Repository["Rotator_Tris"];
                 var ResultNormals = objRepo.Repository["Rotator_Norms"];
 
-                int index1 = (int)Math.Floor((decimal)selectedToolIndex / (decimal)toolWeight);
+                int handleIndex = (int)Math.Floor((decimal)selectedToolIndex / (decimal)toolWeight);
 
-                // Ring order here fixes index1 in apply: 0 turns about Y, 1 about X, 2 about Z.
-                renderToolHandle(ResultTriangles, ResultNormals, 0, 255, 0, new Vector3(0, 0, 0), null, null, index1 == 0);
-                renderToolHandle(ResultTriangles, ResultNormals, 0, 0, 255, new Vector3(0, 0, 90), null, null, index1 == 1);
-                renderToolHandle(ResultTriangles, ResultNormals, 255, 0, 0, new Vector3(90, 0, 0), null, null, index1 == 2);
+                // Ring order here fixes handleIndex in apply: 0 turns about Y, 1 about X, 2 about Z.
+                renderToolHandle(ResultTriangles, ResultNormals, 0, 255, 0, new Vector3(0, 0, 0), null, null, handleIndex == 0);
+                renderToolHandle(ResultTriangles, ResultNormals, 0, 0, 255, new Vector3(0, 0, 90), null, null, handleIndex == 1);
+                renderToolHandle(ResultTriangles, ResultNormals, 255, 0, 0, new Vector3(90, 0, 0), null, null, handleIndex == 2);
                 Program.clearToolsVBO();
             }
         }
