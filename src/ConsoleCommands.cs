@@ -46,13 +46,13 @@ namespace OpenGLBrickPile
 
         public static void runKey(string keyName)
         {
-            if (KeyboardService.isKeyDown("Left Ctrl") && int.TryParse(keyName, out int Num) )
+            if (KeyboardService.isKeyDown("Left Ctrl") && int.TryParse(keyName, out int digit) )
             {
                 try
                 {
                     // Ctrl+1 runs bind index 0, so the digit is one-based. Ctrl+0 or a digit with
                     // no bind gives a bad index, which the empty catch ignores.
-                    runCommand(KeyBinds[Num-1]);
+                    runCommand(KeyBinds[digit-1]);
                     // Clears the tracked Ctrl state after running the bind. If the bound command
                     // throws, this line is skipped.
                     KeyboardService.setKeyUp("Left Ctrl");
@@ -165,7 +165,7 @@ namespace OpenGLBrickPile
         {
 
             {
-                "help", delegate(string match1, string match2)
+                "help", delegate(string command, string rawCommand)
                 {
                     Console.WriteLine("         ---More Features---");
                     Console.WriteLine("    (If you don't understand one of the features below, dm creator to explain it to you)");
@@ -181,21 +181,21 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "help2", delegate(string match1, string match2)
+                "help2", delegate(string command, string rawCommand)
                 {
                     Console.WriteLine(
                         "\n         ~ Functions made for Plugin Enviorments ~\n    /openfile -> Opens a brk file\n    /savefile -> Saves the map as brk file\n    /savefileas -> Saves the map as new brk file\n    /saveasraw -> Saves the map as new brk file but without groups and uids\n    /export -> Exports map as node-hill-s\n    /undo -> Undo the changes you've made\n    /redo -> Redo the changes you've undone\n    /tool [move, scale, rotate, color] -> Selects current tool\n    /cut -> Copies and deletes selected bricks\n    /copy -> Copies selected bricks\n    /paste -> Pastes copied bricks\n    /duplicate -> Duplicates selected bricks\n    /delete -> Deletes selected bricks\n    /group -> Groups selected bricks\n    /ungroup -> Ungroups selected bricks\n    /rotatesun -> Camera direction becomes the sun direction (run again to disable)\n    /togglelighting -> Switches Lights On/Off\n    /togglevsync -> Switches VSYNC On/Off\n    /togglefocus -> Switches Player Inputs On/Off\n    /togglestuds -> Switches Stud Visuals On/Off\n    /vboupdate [true/false] -> Enables/Disables updating vertices of cubes\n    /console -> Opens console");
                 }
             },
             {
-                "template", delegate(string match1, string match2)
+                "template", delegate(string command, string rawCommand)
                 {
                     Program.savable = false;
                     Program.loadMap2(Program.exePath + "Template.brk");
                 }
             },
             {
-                "selectionbox", delegate(string match1, string match2)
+                "selectionbox", delegate(string command, string rawCommand)
                 {
                     try
                     {
@@ -203,7 +203,7 @@ namespace OpenGLBrickPile
                         {
                             unselectObjects();
                         }
-                        string[] args = match1.Split(" ");
+                        string[] args = command.Split(" ");
                         int x = int.Parse(args[1]);
                         int y = int.Parse(args[2]);
                         int x2 = int.Parse(args[3]);
@@ -309,7 +309,7 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "console", delegate(string match1, string match2)
+                "console", delegate(string command, string rawCommand)
                 {
                     NativeMethods.ShowWindow(Program.consoleWindowHandle, NativeMethods.ShowWindowCommands.Restore);
                     NativeMethods.SetForegroundWindow(Program.consoleWindowHandle);
@@ -317,7 +317,7 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "openfile", delegate(string match1, string match2)
+                "openfile", delegate(string command, string rawCommand)
                 {
                     string[] filters  = { "*.brk" };
 
@@ -333,7 +333,7 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "checkupdate", delegate(string match1, string match2)
+                "checkupdate", delegate(string command, string rawCommand)
                 {
                     // Runs off the calling thread so the network wait does not hold up commands.
                     Task.Run(async () =>
@@ -382,26 +382,26 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "savefile", delegate(string match1, string match2)
+                "savefile", delegate(string command, string rawCommand)
                 {
                     Program.exportMap(false,false);
                 }
             },
             {
-                "savefileas", delegate(string match1, string match2)
+                "savefileas", delegate(string command, string rawCommand)
                 {
                     Program.exportMap(true,false);
                 }
             },
             {
-                "saveasraw", delegate(string match1, string match2)
+                "saveasraw", delegate(string command, string rawCommand)
                 {
                     Program.exportMap(true,true);
 
                 }
             },
             {
-                "export", delegate(string match1, string match2)
+                "export", delegate(string command, string rawCommand)
                 {
                     // The map is written back to its file first only when it has one. A blank or
                     // cleared map skips this, so the node-hill export runs without a prior save.
@@ -420,35 +420,35 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "undo", delegate(string match1, string match2)
+                "undo", delegate(string command, string rawCommand)
                 {
                     // The selection is copied before unselecting so it can be restored once the
                     // history step has changed the map.
-                    List<int> intenGroup = new List<int>(Cube.SelectedCubeUIDS);
+                    List<int> selection = new List<int>(Cube.SelectedCubeUIDS);
                     Cube.unselectObjects();
                     HistoryService.rewind("Future");
-                    Cube.selectCube(intenGroup);
+                    Cube.selectCube(selection);
                 }
             },
             {
-                "redo", delegate(string match1, string match2)
+                "redo", delegate(string command, string rawCommand)
                 {
                     // As with undo, the selection is copied before unselecting so it can be
                     // restored after the step is replayed.
-                    List<int> intenGroup = new List<int>(Cube.SelectedCubeUIDS);
+                    List<int> selection = new List<int>(Cube.SelectedCubeUIDS);
                     Cube.unselectObjects();
                     HistoryService.wind();
-                    Cube.selectCube(intenGroup);
+                    Cube.selectCube(selection);
                 }
             },
             {
-                "vboupdate", delegate(string match1, string match2)
+                "vboupdate", delegate(string command, string rawCommand)
                 {
                     try
                     {
                         // Anything other than "true", including a missing argument, turns updating
                         // off.
-                        string[] args = match2.Split(" ");
+                        string[] args = rawCommand.Split(" ");
                         if (args[1].ToLower() == "true")
                         {
                             Program.updateVbo = true;
@@ -471,9 +471,9 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "tool", delegate(string match1, string match2)
+                "tool", delegate(string command, string rawCommand)
                 {
-                    string[] args = match1.Split(" ");
+                    string[] args = command.Split(" ");
                     if(args[1] == "move")
                     {
                         ToolService.selectTool("Positioner");
@@ -487,9 +487,9 @@ namespace OpenGLBrickPile
                         // set after the switch.
                         if(Cube.SelectedCubeUIDS.Count > 1)
                         {
-                            List<int> intenGroup = new List<int>(Cube.SelectedCubeUIDS);
+                            List<int> selection = new List<int>(Cube.SelectedCubeUIDS);
                             Cube.unselectObjects();
-                            Cube.selectCube(intenGroup);
+                            Cube.selectCube(selection);
                         }
                     }
                     if(args[1] == "rotate")
@@ -504,81 +504,81 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "cut", delegate(string match1, string match2)
+                "cut", delegate(string command, string rawCommand)
                 {
                     Cube.copySelected(true);
                 }
             },
             {
-                "copy", delegate(string match1, string match2)
+                "copy", delegate(string command, string rawCommand)
                 {
                     Cube.copySelected(false);
                 }
             },
             {
-                "duplicate", delegate(string match1, string match2)
+                "duplicate", delegate(string command, string rawCommand)
                 {
                     Cube.duplicateSelected();
                 }
             },
             {
-                "paste", delegate(string match1, string match2)
+                "paste", delegate(string command, string rawCommand)
                 {
                     Cube.pasteSelected();
                 }
             },
             {
-                "delete", delegate(string match1, string match2)
+                "delete", delegate(string command, string rawCommand)
                 {
                     Cube.deleteSelected();
                 }
             },
             {
-                "group", delegate(string match1, string match2)
+                "group", delegate(string command, string rawCommand)
                 {
                     GroupService.groupSelected();
                 }
             },
             {
-                "ungroup", delegate(string match1, string match2)
+                "ungroup", delegate(string command, string rawCommand)
                 {
                     GroupService.ungroupSelected();
                 }
             },
             {
-                "rotatesun", delegate(string match1, string match2)
+                "rotatesun", delegate(string command, string rawCommand)
                 {
                     Program.KeyR = !Program.KeyR;
                 }
             },
             {
-                "togglelighting", delegate(string match1, string match2)
+                "togglelighting", delegate(string command, string rawCommand)
                 {
                     Program.lighting = !Program.lighting;
                 }
             },
             {
-                "togglevsync", delegate(string match1, string match2)
+                "togglevsync", delegate(string command, string rawCommand)
                 {
                     Program.VSYNC();
                 }
             },
             {
-                "togglestuds", delegate(string match1, string match2)
+                "togglestuds", delegate(string command, string rawCommand)
                 {
                     Program.studs = !Program.studs;
                 }
             },
             {"togglespecular",
-                new Action<string, string>((match1, match2) =>
+                new Action<string, string>((command, rawCommand) =>
                 {
                     Program.specularLighting =  !Program.specularLighting;
                 })
             },
             {
-                "togglefocus", delegate(string match1, string match2)
+                "togglefocus", delegate(string command, string rawCommand)
                 {
-                    string[] args = (match1 + " ").Split(" ");
+                    string[] args = (command + " ").Split(" ");
                     // "true" or "false" set the flag directly; any other word toggles it.
                     if (args[1] == "true")
                     {
@@ -595,13 +595,13 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "clear", delegate(string match1, string match2)
+                "clear", delegate(string command, string rawCommand)
                 {
                     clearConsole();
                 }
             },
             {
-                "clearmap", delegate(string match1, string match2)
+                "clearmap", delegate(string command, string rawCommand)
                 {
                     // The map loses its file link, so /export will not write over the previous
                     // file.
@@ -610,12 +610,12 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "collision", delegate(string match1, string match2)
+                "collision", delegate(string command, string rawCommand)
                 {
                     try
                     {
                         // Any argument other than "true", or none at all, clears collision.
-                        string[] args = match2.Split(" ");
+                        string[] args = rawCommand.Split(" ");
                         if (args[1].ToLower() == "true")
                         {
                             setCollision(Cube.SelectedCubeUIDS, true);
@@ -641,11 +641,11 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "locked", delegate(string match1, string match2)
+                "locked", delegate(string command, string rawCommand)
                 {
                     try
                     {
-                        string[] args = match2.Split(" ");
+                        string[] args = rawCommand.Split(" ");
                         if (args[1].ToLower() == "true")
                         {
                             setLocked(Cube.SelectedCubeUIDS, true);
@@ -671,13 +671,13 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "name", delegate(string match1, string match2)
+                "name", delegate(string command, string rawCommand)
                 {
                     // Joins every word after the command with single spaces, from the raw text so
                     // casing is kept. For example, "/name Big Tower" names the parts "Big Tower".
                     try
                     {
-                        string[] args = match2.Split(" ");
+                        string[] args = rawCommand.Split(" ");
                         var sb = new System.Text.StringBuilder("");
                         int index =0;
                         foreach (var item in args)
@@ -707,25 +707,25 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "setlight",async delegate(string match1, string match2)
+                "setlight",async delegate(string command, string rawCommand)
                 {
                     try
                     {
                         // With no range given, or one that is not a number, the index or the parse
                         // throws and the catch below clears the light from the selection instead.
-                        ck(float.Parse(match2.Split(" ")[1]).ToString(),false);
+                        setSelectedLight(float.Parse(rawCommand.Split(" ")[1]).ToString(),false);
                     }
                     catch
                     {
                         Colorful.Console.WriteLine("Cleared selected objects' light property", System.Drawing.Color.FromArgb(197, 15, 31));
-                        ck("-1",true);
+                        setSelectedLight("-1",true);
                     }
                 }
             },
             {
-                "studsnap", delegate(string match1, string match2)
+                "studsnap", delegate(string command, string rawCommand)
                 {
-                    string[] args = match2.Split(" ");
+                    string[] args = rawCommand.Split(" ");
                     try
                     {
                         // Bad or missing input keeps the previous snap value.
@@ -737,9 +737,9 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "anglesnap", delegate(string match1, string match2)
+                "anglesnap", delegate(string command, string rawCommand)
                 {
-                    string[] args = match2.Split(" ");
+                    string[] args = rawCommand.Split(" ");
                     try
                     {
                         ToolService.anglesnapping = float.Parse(args[1],CultureInfo.InvariantCulture);
@@ -751,14 +751,14 @@ namespace OpenGLBrickPile
             },
             
             {
-                "fieldofview", delegate(string match1, string match2)
+                "fieldofview", delegate(string command, string rawCommand)
                 {
-                    string[] args = match2.Split(" ");
+                    string[] args = rawCommand.Split(" ");
                     try
                     {
                         // Degrees to radians. For example, the default 85 becomes about 1.4835,
                         // and OnReshape rebuilds the projection with it.
-                        Program.FOV = float.Parse(args[1],CultureInfo.InvariantCulture) * 3.14159265f / 180;
+                        Program.FOV = float.Parse(args[1],CultureInfo.InvariantCulture) * MathF.PI / 180;
                         Program.OnReshape();
                     }catch
                     {
@@ -767,9 +767,9 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "loadmodel", delegate(string match1, string match2)
+                "loadmodel", delegate(string command, string rawCommand)
                 {
-                    string[] args = match2.Split(" ");
+                    string[] args = rawCommand.Split(" ");
                     try
                     {
                         // The model ID is the second word. Failures are ignored.
@@ -783,13 +783,13 @@ namespace OpenGLBrickPile
             
             
             {
-                "createshape", delegate(string match1, string match2)
+                "createshape", delegate(string command, string rawCommand)
                 {
                     try
                     {
-                        string[] args = match1.ToLower().Split(" ");
-                        bool doBreak = false;
-                        Console.WriteLine(match1);
+                        string[] args = command.ToLower().Split(" ");
+                        bool created = false;
+                        Console.WriteLine(command);
                         if (args[1] == "cylinder")
                         {
                             Program.BrickActionOnMouse(false, new Action<Vector3, int>((newPos, a) =>
@@ -801,7 +801,7 @@ namespace OpenGLBrickPile
                                 int index = Program.createOBJ(Program.exePath+"cylinder.obj","Part",new Vector3(ToolService.studSnap(newPos.X),newPos.Y,ToolService.studSnap(newPos.Z))+new Vector3(0,1,0),new Vector3(2,2,2), new Vector3(0,0,0),191,191,188,0,null,null,null,null,null,null);
                                 HistoryService.writeHistory("History", index, "create");
                             }), true, null);
-                            doBreak = true;
+                            created = true;
                         }
                         else if (args[1] == "sphere")
                         {
@@ -810,7 +810,7 @@ namespace OpenGLBrickPile
                                 int index = Program.createOBJ(Program.exePath+"sphere.obj","Part",new Vector3(ToolService.studSnap(newPos.X),newPos.Y,ToolService.studSnap(newPos.Z))+new Vector3(0,1,0),new Vector3(2,2,2), new Vector3(0,0,0),191,191,188,0,null,null,null,null,null,null);
                                 HistoryService.writeHistory("History", index, "create");
                             }), true, null);
-                            doBreak = true;
+                            created = true;
                         }
                         else if (args[1] == "wedge")
                         {
@@ -819,7 +819,7 @@ namespace OpenGLBrickPile
                                 int index = Program.createOBJ(Program.exePath+"wedge.obj","Part",new Vector3(ToolService.studSnap(newPos.X),newPos.Y,ToolService.studSnap(newPos.Z))+new Vector3(0,0.5f,0),new Vector3(2,1,2), new Vector3(0,0,0),191,191,188,0,null,null,null,null,null,null);
                                 HistoryService.writeHistory("History", index, "create");
                             }), true, null);
-                            doBreak = true;
+                            created = true;
                         }
                         else if (args[1] == "slope")
                         {
@@ -828,7 +828,7 @@ namespace OpenGLBrickPile
                                 int index = Program.createOBJ(Program.exePath+"slope.obj","Part",new Vector3(ToolService.studSnap(newPos.X),newPos.Y,ToolService.studSnap(newPos.Z))+new Vector3(0,1,0),new Vector3(2,2,2), new Vector3(0,0,0),191,191,188,0,null,null,null,null,null,null);
                                 HistoryService.writeHistory("History", index, "create");
                             }), true, null);
-                            doBreak = true;
+                            created = true;
 
                         }
                         else if (args[1] == "cube")
@@ -838,7 +838,7 @@ namespace OpenGLBrickPile
                                 int index = Program.createOBJ(Program.exePath+"cube.obj","Part",new Vector3(ToolService.studSnap(newPos.X),newPos.Y,ToolService.studSnap(newPos.Z))+new Vector3(0,1,0),new Vector3(2,2,2), new Vector3(0,0,0),191,191,188,0,null,null,null,null,null,null);
                                 HistoryService.writeHistory("History", index, "create");
                             }), true, null);
-                            doBreak = true;
+                            created = true;
 
                         }
                         else if (args[1] == "dome")
@@ -848,7 +848,7 @@ namespace OpenGLBrickPile
                                 int index = Program.createOBJ(Program.exePath+"dome.obj","Part",new Vector3(ToolService.studSnap(newPos.X),newPos.Y,ToolService.studSnap(newPos.Z))+new Vector3(0,0.5f,0),new Vector3(2,1,2), new Vector3(0,0,0),191,191,188,0,null,null,null,null,null,null);
                                 HistoryService.writeHistory("History", index, "create");
                             }), true, null);
-                            doBreak = true;
+                            created = true;
 
                         } else if (args[1] == "spawnpoint")
                         {
@@ -857,12 +857,12 @@ namespace OpenGLBrickPile
                                 int index = Program.createOBJ(Program.exePath+"spawnpoint.obj","Part",new Vector3(ToolService.studSnap(newPos.X),newPos.Y,ToolService.studSnap(newPos.Z))+new Vector3(0,0.25f,0),new Vector3(4,0.5f,4), new Vector3(0,0,0),191,191,188,0,null,null,null,null,null,null);
                                 HistoryService.writeHistory("History", index, "create");
                             }), true, null);
-                            doBreak = true;
+                            created = true;
                         }
 
-                        // doBreak is true only if a known shape name matched. Unknown names, or a
+                        // created is true only if a known shape name matched. Unknown names, or a
                         // missing name that throws, report a failure.
-                        if (doBreak)
+                        if (created)
                         {
                             Colorful.Console.WriteLine("Created new shape: " + args[1],Color.FromArgb(0, 255, 0));
                         }
@@ -879,26 +879,26 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "toolbox", delegate(string match1, string match2)
+                "toolbox", delegate(string command, string rawCommand)
                 {
                     PluginService.fireEvent("toggleToolbox");
                 }
             },
             {
-                "toolboxweb", delegate(string match1, string match2)
+                "toolboxweb", delegate(string command, string rawCommand)
                 {
                     API.openToolbox();
                 }
             },
             {
-                "play", delegate(string match1, string match2)
+                "play", delegate(string command, string rawCommand)
                 {
                     try
                     {
                         // "/play" alone throws on the index and plays with one client. Text that
                         // is not a number gives 0 through TryParse.
-                        int.TryParse(match1.Split("play ")[1], out int ClintCount);
-                        NodeHillService.play(ClintCount);
+                        int.TryParse(command.Split("play ")[1], out int clientCount);
+                        NodeHillService.play(clientCount);
                     }
                     catch
                     {
@@ -907,13 +907,13 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "playhere", delegate(string match1, string match2)
+                "playhere", delegate(string command, string rawCommand)
                 {
                     try
                     {
                         // Same argument handling as /play, with the second flag passed on.
-                        int.TryParse(match1.Split("playhere ")[1], out int ClintCount);
-                        NodeHillService.play(ClintCount,true);
+                        int.TryParse(command.Split("playhere ")[1], out int clientCount);
+                        NodeHillService.play(clientCount,true);
                     }
                     catch
                     {
@@ -922,18 +922,18 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "bindkey", delegate(string match1, string match2)
+                "bindkey", delegate(string command, string rawCommand)
                 {
                     try
                     {
                         // Uses the raw text so the stored command keeps its casing. runCommand
                         // lowercases it again when it runs.
-                        if (!match2.Split(" ", 2)[1].StartsWith("/"))
+                        if (!rawCommand.Split(" ", 2)[1].StartsWith("/"))
                         {
                             Colorful.Console.WriteLine("Command has to start with '/'",Color.FromArgb(197, 15, 31));
                             return;
                         }
-                        string returnedBound = bindKey(match2.Split(" ", 2)[1]);
+                        string returnedBound = bindKey(rawCommand.Split(" ", 2)[1]);
                         // bindKey's only failure text starts with "F", so the first letter picks
                         // the colour.
                         if (returnedBound.StartsWith("F"))
@@ -954,7 +954,7 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "key", delegate(string match1, string match2)
+                "key", delegate(string command, string rawCommand)
                 {
                     // Numbering starts at 1 to match the Ctrl digit that runs each bind.
                     int Id = 0;
@@ -970,7 +970,7 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "clearkey", delegate(string match1, string match2)
+                "clearkey", delegate(string command, string rawCommand)
                 {
                     // The count is printed before clearing. The empty list is then saved, so the
                     // binds stay gone after a restart.
@@ -980,7 +980,7 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "clearteam", delegate(string match1, string match2)
+                "clearteam", delegate(string command, string rawCommand)
                 {
                     
                     // Only the in-memory team list is cleared. It is part of the current map data.
@@ -990,13 +990,12 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "team", delegate(string match1, string match2)
+                "team", delegate(string command, string rawCommand)
                 {
                     
-                    foreach (teamTemplate Team in TeamObjects)
+                    foreach (teamTemplate team in TeamObjects)
                     {
-                        teamTemplate teamer = Team;
-                        Colorful.Console.WriteLine("    "+teamer.Name + ": "+teamer.R+" "+teamer.G+" "+teamer.B, System.Drawing.Color.FromArgb(teamer.R,teamer.G,teamer.B));
+                        Colorful.Console.WriteLine("    "+team.Name + ": "+team.R+" "+team.G+" "+team.B, System.Drawing.Color.FromArgb(team.R,team.G,team.B));
                     }
                     if (TeamObjects.Count == 0)
                     {
@@ -1005,11 +1004,11 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "deleteteam", delegate(string match1, string match2)
+                "deleteteam", delegate(string command, string rawCommand)
                 {
                     // The raw text is used so the team name keeps its casing. Underscores
                     // become spaces, so "/deleteteam Red_Team" looks for "Red Team".
-                    string[] args = match2.Split(" ", 2);
+                    string[] args = rawCommand.Split(" ", 2);
                     int uid = Teams.findTeamUIDByName(args[1].Replace("_"," "));
                     if (uid == -1)
                     {
@@ -1023,11 +1022,11 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "writeteam", delegate(string match1, string match2)
+                "writeteam", delegate(string command, string rawCommand)
                 {
                     // The raw text is used so the team name keeps its casing. Fewer than four
                     // arguments after the command does nothing.
-                    string[] args = match2.Split(" ");
+                    string[] args = rawCommand.Split(" ");
                     if (args.Length >= 5)
                     {
                         int uid = Teams.findTeamUIDByName(args[1].Replace("_"," "));
@@ -1037,12 +1036,12 @@ namespace OpenGLBrickPile
                             newTeam.Name = args[1].Replace("_"," ");
                             // On the create path, a channel that is not a number from 0 to 255
                             // becomes 0.
-                            byte.TryParse(args[2],out byte b1);
-                            byte.TryParse(args[3],out byte b2);
-                            byte.TryParse(args[4],out byte b3);
-                            newTeam.R = b1;
-                            newTeam.G = b2;
-                            newTeam.B = b3;
+                            byte.TryParse(args[2],out byte red);
+                            byte.TryParse(args[3],out byte green);
+                            byte.TryParse(args[4],out byte blue);
+                            newTeam.R = red;
+                            newTeam.G = green;
+                            newTeam.B = blue;
                             Teams.addTeam(newTeam);
                             Colorful.Console.WriteLine("Created Team: "+newTeam.Name,Color.FromArgb(newTeam.R,newTeam.G,newTeam.B));
                         }
@@ -1063,17 +1062,17 @@ namespace OpenGLBrickPile
             },
 
             {
-                "color", delegate(string match1, string match2)
+                "color", delegate(string command, string rawCommand)
                 {
                     try
                     {
-                        string[] args = match1.Split(" ");
+                        string[] args = command.Split(" ");
                         // Expects three integers from 0 to 255 after the command. Values outside
                         // that range make FromArgb throw, which falls through to the second form.
-                        Color colro =  Color.FromArgb(int.Parse(args[1]), int.Parse(args[2]), int.Parse(args[3]));
+                        Color color =  Color.FromArgb(int.Parse(args[1]), int.Parse(args[2]), int.Parse(args[3]));
                         Colorful.Console.WriteLine("Have set color of selected objects",Color.FromArgb(int.Parse(args[1]), int.Parse(args[2]),
                             int.Parse(args[3])));
-                        cl(colro);
+                        setSelectedColor(color);
                         // The selection is dropped after recolouring.
                         unselectObjects();
                     }
@@ -1081,8 +1080,8 @@ namespace OpenGLBrickPile
                     {
                         try
                         {
-                            string[] args = match1.Split(" ", 2)[1].Split(", ");
-                            cl(Color.FromArgb(int.Parse(args[0]), int.Parse(args[1]), int.Parse(args[2])));
+                            string[] args = command.Split(" ", 2)[1].Split(", ");
+                            setSelectedColor(Color.FromArgb(int.Parse(args[0]), int.Parse(args[1]), int.Parse(args[2])));
                             unselectObjects();
                             
                             Colorful.Console.WriteLine("Have set color of selected objects to ",Color.FromArgb(int.Parse(args[0]), int.Parse(args[1]), int.Parse(args[2])));
@@ -1095,12 +1094,12 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "skycolor", delegate(string match1, string match2)
+                "skycolor", delegate(string command, string rawCommand)
                 {
                     try
                     {
                         Program.changed = true;
-                        string[] args = match1.Split(" ");
+                        string[] args = command.Split(" ");
                         Program.skyColor = Color.FromArgb(int.Parse(args[1]), int.Parse(args[2]),
                             int.Parse(args[3]));
                         // The sky is cleared on the main thread, since commands run from the
@@ -1117,12 +1116,12 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "ambiencecolor", delegate(string match1, string match2)
+                "ambiencecolor", delegate(string command, string rawCommand)
                 {
                     try
                     {
                         Program.changed = true;
-                        string[] res = match1.Split(" ");
+                        string[] res = command.Split(" ");
                         // Parsing happens inside the queued action, so bad numbers fail quietly on
                         // the main thread. Program.changed is set either way.
                         Program.QueueMainThreadAction(new(() =>
@@ -1145,12 +1144,12 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "baseplatecolor",delegate(string match1, string match2)
+                "baseplatecolor",delegate(string command, string rawCommand)
                 {
                     try
                     {
                         Program.changed = true;
-                        string[] res = match1.Split(" ");
+                        string[] res = command.Split(" ");
                         // Part 0 is the baseplate. The parse runs in the queued action, so bad
                         // input is ignored there.
                         Program.QueueMainThreadAction(new (() =>
@@ -1174,12 +1173,12 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "baseplatesize", delegate(string match1, string match2)
+                "baseplatesize", delegate(string command, string rawCommand)
                 {
                     try
                     {
                         Program.changed = true;
-                        string[] args = match1.Split(" ");
+                        string[] args = command.Split(" ");
                         float Size = float.Parse(args[1]);
                         // The size is captured as a local so the queued action uses the value
                         // parsed now. The baseplate keeps a thickness of 0.01.
@@ -1197,12 +1196,12 @@ namespace OpenGLBrickPile
                 }
             },
             {
-                "sunintensity", delegate(string match1, string match2)
+                "sunintensity", delegate(string command, string rawCommand)
                 {
                     try
                     {
                         Program.changed = true;
-                        string[] args = match1.Split(" ");
+                        string[] args = command.Split(" ");
                         float Intensity = float.Parse(args[1]);
                         // Negative input is stored as its magnitude. The message still shows the
                         // value as typed.
@@ -1217,13 +1216,13 @@ namespace OpenGLBrickPile
             },
             // /transparency 0.5
             {
-                "transparency", delegate(string match1, string match2)
+                "transparency", delegate(string command, string rawCommand)
                 {
                     try
                     {
-                        string[] args = match1.Split(" ");
+                        string[] args = command.Split(" ");
                         // Invariant culture, so "0.5" parses the same on every system locale.
-                        float transparecy = float.Parse(args[1],CultureInfo.InvariantCulture);
+                        float transparency = float.Parse(args[1],CultureInfo.InvariantCulture);
                         List<cubeTemplate> cubeList = getList();
                         List<float> oldValues = new List<float>();
                         List<float> newValues = new List<float>();
@@ -1241,10 +1240,10 @@ namespace OpenGLBrickPile
                             newValues.Add(cube.R);
                             newValues.Add(cube.G);
                             newValues.Add(cube.B);
-                            newValues.Add(transparecy);
+                            newValues.Add(transparency);
                             
                         }
-                        Cube.setTransparency(SelectedCubeUIDS, transparecy);
+                        Cube.setTransparency(SelectedCubeUIDS, transparency);
                         HistoryService.writeHistory("History", Cube.SelectedCubeUIDS, "colorPicker", oldValues, newValues);
                         Colorful.Console.WriteLine("Have set transparency of object");
                     }
@@ -1289,19 +1288,19 @@ namespace OpenGLBrickPile
             Vector3 normalDown = Vector3.Cross(cameraData.bottomRightDir, cameraData.bottomLeftDir);
             Vector3 normalLeft = Vector3.Cross(cameraData.bottomLeftDir, cameraData.topLeftDir);
             
-            bool ANormal1 = Vector3.Dot(camToCube,normalUp) <= 0;
-            bool ANormal2 = Vector3.Dot(camToCube, normalRight) <= 0;
-            bool ANormal3 = Vector3.Dot(camToCube, normalDown) <= 0;
-            bool ANormal4 = Vector3.Dot(camToCube, normalLeft) <= 0;
+            bool insideUp = Vector3.Dot(camToCube,normalUp) <= 0;
+            bool insideRight = Vector3.Dot(camToCube, normalRight) <= 0;
+            bool insideDown = Vector3.Dot(camToCube, normalDown) <= 0;
+            bool insideLeft = Vector3.Dot(camToCube, normalLeft) <= 0;
 
-            return ANormal1 && ANormal2 && ANormal3 && ANormal4;
+            return insideUp && insideRight && insideDown && insideLeft;
         }
 
         /// <summary>
         /// Sets or clears the light on every selected part. The picker opens seeded with the first
         /// selected part's current light colour.
         /// </summary>
-        async internal static void ck(string rangetext,bool nocolor)
+        async internal static void setSelectedLight(string rangetext,bool nocolor)
         {
             Color? defaultColor = new Color?();
             List<Cube.cubeTemplate> cubeList = Cube.getList();
@@ -1333,16 +1332,16 @@ namespace OpenGLBrickPile
         /// Applies the colour to the selection and writes one history entry, so the change can be
         /// undone.
         /// </summary>
-        internal static void cl(Color c)
+        internal static void setSelectedColor(Color c)
         {
             List<Cube.cubeTemplate> cubeList = Cube.getList();
             List<float> oldValues = new List<float>();
             List<float> newValues = new List<float>();
             // History records four floats per part, R, G, B and transparency, in selection order.
             // Transparency is copied unchanged so undo restores only the colour.
-            foreach (int c2 in Cube.SelectedCubeUIDS)
+            foreach (int uid in Cube.SelectedCubeUIDS)
             {
-                cubeTemplate cube = cubeList[c2];
+                cubeTemplate cube = cubeList[uid];
                 oldValues.Add(cube.R);
                 oldValues.Add(cube.G);
                 oldValues.Add(cube.B);
