@@ -296,13 +296,13 @@ namespace OpenGLBrickPile
             }
         }
 
-        public static void fireEvent(string eventName, params object[] plug)
+        public static void fireEvent(string eventName, params object[] args)
         {
             if (eventListeners.ContainsKey(eventName))
             {
                 foreach (var callback in eventListeners[eventName])
                 {
-                    callback.Invoke(plug);
+                    callback.Invoke(args);
                 }
             }
         }
@@ -777,9 +777,9 @@ namespace OpenGLBrickPile
             else if (command == "createCommand")
             {
                 var commands = ConsoleCommands.PluginCommands;
-                void callback(string raw, string cooked)
+                void callback(string command, string rawCommand)
                 {
-                    var args = cooked.Split(' ');
+                    var args = rawCommand.Split(' ');
                     args = args.Skip(1).ToArray();
 
                     // Now call the action with the args
@@ -863,31 +863,23 @@ namespace OpenGLBrickPile
             
             else if (command == "getBrickPropertyById")
             {
-                var ids = (int)parameters[0];
-                List<object> cubeObjects = new List<object>();
-                List<Cube.cubeTemplate> cubes = Cube.getList();
-                List<int> ids2 = new List<int>();
-                ids2.Add(ids);
-                foreach (int cuid in ids2)
+                var id = (int)parameters[0];
+                Cube.cubeTemplate cube = Cube.getList()[id];
+                var propertyDict = new Dictionary<string, object>();
+                foreach (var field in cube.GetType().GetFields())
                 {
-                    Cube.cubeTemplate cube = cubes[cuid];
-                    var propertyDict = new Dictionary<string, object>();
-                    foreach (var field in cube.GetType().GetFields())
-                    {
-                        string name = field.Name;
-                        object value = field.GetValue(cube);
-                        propertyDict.Add(name, value);
-                    }
-                    propertyDict.Add("ID", ids);
-                    cubeObjects.Add(propertyDict);
+                    string name = field.Name;
+                    object value = field.GetValue(cube);
+                    propertyDict.Add(name, value);
                 }
-                return cubeObjects[0];
+                propertyDict.Add("ID", id);
+                return propertyDict;
             }
             else if (command == "setBrickProperty")
             {
                 var uid = (int)parameters[0];
                 var property = (string)parameters[1];
-                var obj = (object)parameters[2];
+                var obj = parameters[2];
                 if (property == "Position")
                 {
                     Cube.setPosition(uid, (Vector3)obj);
