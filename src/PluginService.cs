@@ -409,9 +409,9 @@ namespace OpenGLBrickPile
             {
                 var viewport = new UIService.Viewport();
 
-                UIService.viewports.Add(UIService.cab, viewport);
-                UIService.cab += 1;
-                return UIService.cab - 1;
+                UIService.viewports.Add(UIService.nextViewportId, viewport);
+                UIService.nextViewportId += 1;
+                return UIService.nextViewportId - 1;
             }
             else if (command == "addViewportBrick")
             {

@@ -13,7 +13,7 @@ class UIService
 
     public static Dictionary<string, int> textureList = new();
     public static Dictionary<string, Vector2> textSizes = new();
-    public static int cab = 0;
+    public static int nextViewportId = 0;
     
     public static Dictionary<int,Viewport> viewports = new();
     public class Viewport {
@@ -118,13 +118,13 @@ class UIService
                 Matrix4.CreatePerspectiveFieldOfView(1.5f, Math.Abs(x2 - x) / (float)Math.Abs(y2 - y), 0.1f, 100.0f);
             
             // Setup viewport
-            int viewportWidth = (int)Math.Min(x,x2);
-            int viewportHeight = (int)Math.Min(y,y2);
-            int viewportX = (int)Math.Abs(x2-x);
-            int viewportY = (int)Math.Abs(y2-y);
+            int viewportX = (int)Math.Min(x,x2);
+            int viewportY = (int)Math.Min(y,y2);
+            int viewportWidth = (int)Math.Abs(x2-x);
+            int viewportHeight = (int)Math.Abs(y2-y);
             // OpenGL counts y from the bottom and the caller from the top. With a height of 600, y
             // = 100 and y2 = 300, the bottom edge is at 600 - 100 - 200 = 300.
-            Gl.Viewport(viewportWidth, Program.height - viewportHeight - viewportY, viewportX, viewportY);
+            Gl.Viewport(viewportX, Program.height - viewportY - viewportHeight, viewportWidth, viewportHeight);
 
             // Use the shader program and set matrices
             Gl.UseProgram(UIService.shaderProgram);
@@ -188,7 +188,7 @@ class UIService
         if (!obj.StartsWith("#"))
         {
             shape = Path.GetFileNameWithoutExtension(obj);
-            name = (string)obj.Clone();
+            name = obj;
         }
         else
         {
@@ -200,13 +200,13 @@ class UIService
         var (vertices, normals) = Program.cookOBJ(
             obj, name, icon);
         
-        Matrix4x4 scale = Matrix4x4.CreateScale(new Vector3(Size.X, Size.Y, Size.Z));
+        Matrix4x4 scale = Matrix4x4.CreateScale(Size);
         // Degrees are converted to radians. The rotations apply about X, then Z, then Y, and a
         // different order gives a different orientation for the same angles.
         Matrix4x4 rotation = Matrix4x4.CreateRotationX(Orientation.X * (float)Math.PI / 180) * 
                              Matrix4x4.CreateRotationZ(Orientation.Z * (float)Math.PI / 180) * 
                              Matrix4x4.CreateRotationY(Orientation.Y * (float)Math.PI / 180);
-        Matrix4x4 translation = Matrix4x4.CreateTranslation(new Vector3(Position.X, Position.Y, Position.Z));
+        Matrix4x4 translation = Matrix4x4.CreateTranslation(Position);
         // System.Numerics uses row vectors, so this scales first, then rotates, then translates.
         // Swapping the order would move the parts away from their positions.
         Matrix4x4 t = scale * rotation * translation;
@@ -328,40 +328,40 @@ class UIService
 
         // An empty text measures 0 wide, and a bitmap needs at least one pixel each way.
         using System.Drawing.Bitmap bitmap = new(Math.Max(1, textWidth), Math.Max(1, textHeight), System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
-        Graphics graphics1 = Graphics.FromImage(bitmap);
+        Graphics textGraphics = Graphics.FromImage(bitmap);
   
         if (antialiasing)
         {
-            graphics1.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
-            graphics1.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            graphics1.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBilinear;
-            graphics1.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-            graphics1.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceOver; 
-            graphics1.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality; 
+            textGraphics.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
+            textGraphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            textGraphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBilinear;
+            textGraphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
+            textGraphics.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceOver; 
+            textGraphics.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality; 
         }
         else
         {
-            graphics1.TextRenderingHint = TextRenderingHint.SingleBitPerPixelGridFit;
-            graphics1.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
-            graphics1.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
-            graphics1.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.None;
+            textGraphics.TextRenderingHint = TextRenderingHint.SingleBitPerPixelGridFit;
+            textGraphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
+            textGraphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
+            textGraphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.None;
         }
-        graphics1.Clear(Color.Transparent);
+        textGraphics.Clear(Color.Transparent);
 
         float offset = 1f;
         using (System.Drawing.Brush shadowBrush = new SolidBrush(Color.FromArgb(125, 0, 0, 0)))  // Semi-transparent black
         {
             // Subtracting Left and Top moves the glyphs to the bitmap's origin. The shadow is one
             // pixel right and down, drawn before the text so the text covers it.
-            graphics1.DrawString(text, font, shadowBrush, offset - boundingBox.Left, offset - boundingBox.Top);
+            textGraphics.DrawString(text, font, shadowBrush, offset - boundingBox.Left, offset - boundingBox.Top);
         }
 
         // Draw the main text on top of the shadow
         using (System.Drawing.Brush mainBrush = new SolidBrush(textColor))
         {
-            graphics1.DrawString(text, font, mainBrush, -boundingBox.Left, -boundingBox.Top);
+            textGraphics.DrawString(text, font, mainBrush, -boundingBox.Left, -boundingBox.Top);
         }
-        graphics1.Dispose();
+        textGraphics.Dispose();
         byte[] imageData;
         using (var memoryStream = new MemoryStream())
         {
