@@ -25,12 +25,12 @@ namespace OpenGLBrickPile
             Xrot = 0f,
             Yrot = 0f,
             Zrot = 0f,
-            R = (byte)200,
-            G = (byte)200,
-            B = (byte)200,
-            LR = (byte)0,
-            LG = (byte)0,
-            LB = (byte)0,
+            R = 200,
+            G = 200,
+            B = 200,
+            LR = 0,
+            LG = 0,
+            LB = 0,
             LRange = -1f,
             Transparency = 0f,
             CanCollide = true,
@@ -85,7 +85,7 @@ namespace OpenGLBrickPile
             {
                 Vector3 transformedVertice = Vector3.Transform(parsedVertices[i], transformation);
                 MovingVertices.Add(transformedVertice);
-                MovingColors.Add(new Vector3((float)str.R/255f,(float)str.G/255f,(float)str.B/255f));
+                MovingColors.Add(new Vector3(str.R/255f,str.G/255f,str.B/255f));
                 MovingTransparencies.Add(str.Transparency);
                 MovingElements.Add(counter+tempElementsCount);
                 tempElementsCount += 1;
@@ -170,14 +170,9 @@ namespace OpenGLBrickPile
             
             if (!(KeyboardService.isKeyDown("Left Ctrl") || pseudoCtrl) && cubeUID is int)
             {
-                int cubeUIDInt = (int)cubeUID;
                 unselectObjects();
             } else if (!(KeyboardService.isKeyDown("Left Ctrl") || pseudoCtrl)) {
-                if (cubeUID is int)
-                {
-                    int cubeUIDInt = (int)cubeUID;
-                }
-                else
+                if (cubeUID is not int)
                 {
                     unselectObjects();
                 }
@@ -402,7 +397,7 @@ namespace OpenGLBrickPile
                     cubeTemplate str = getList()[UID];
                     // The group is read before the copy exists, so each copy can be regrouped with
                     // the other copies from the same source group.
-                    int GOFD = GroupService.getGroupId(UID);
+                    int groupId = GroupService.getGroupId(UID);
                     int objUid;
                     if (str.Model == "") {
                         objUid = Program.createOBJ(
@@ -416,9 +411,9 @@ namespace OpenGLBrickPile
                             str.B,
                             str.Transparency,
                             str.CanCollide,
-                            (float)str.LR,
-                            (float)str.LG,
-                            (float)str.LB,
+                            str.LR,
+                            str.LG,
+                            str.LB,
                             str.LRange
                         );
                         undoStackEntries.Add(objUid);
@@ -434,16 +429,16 @@ namespace OpenGLBrickPile
                             str.B,
                             str.Transparency,
                             str.CanCollide,
-                            (float)str.LR,
-                            (float)str.LG,
-                            (float)str.LB,
+                            str.LR,
+                            str.LG,
+                            str.LB,
                             str.LRange
                         );
                         undoStackEntries.Add(objUid);
                     }
-                    if (GOFD != -1) {
-                        if (!groupedStuff.ContainsKey(GOFD)) {groupedStuff.Add(GOFD, new List<int>());}
-                        groupedStuff[GOFD].Add(objUid);
+                    if (groupId != -1) {
+                        if (!groupedStuff.ContainsKey(groupId)) {groupedStuff.Add(groupId, new List<int>());}
+                        groupedStuff[groupId].Add(objUid);
                     }
                 }
             }
@@ -553,9 +548,9 @@ namespace OpenGLBrickPile
                                 B,
                                 Transparency,
                                 CanCollide,
-                                (float)LR,
-                                (float)LG,
-                                (float)LB,
+                                LR,
+                                LG,
+                                LB,
                                 LRange
                             );
                         } else {
@@ -570,9 +565,9 @@ namespace OpenGLBrickPile
                                 B,
                                 Transparency,
                                 CanCollide,
-                                (float)LR,
-                                (float)LG,
-                                (float)LB,
+                                LR,
+                                LG,
+                                LB,
                                 LRange
                             );
                         }
@@ -850,7 +845,7 @@ namespace OpenGLBrickPile
                         applyOBJMatrix(str, uid, null);
                     }
                     setCube(uid, str, false);
-                    PluginService.runEvent("onBrickCreated", uid, new object[] {str.Name, new Vector3(str.Xpos, str.Ypos, str.Zpos), new Vector3(str.Xsize, str.Ysize, str.Zsize), new Vector3(str.Xrot, str.Yrot, str.Zrot), (System.Drawing.Color)Color.FromArgb(str.R, str.G, str.B), (System.Drawing.Color)Color.FromArgb(str.LR, str.LG, str.LB), str.LRange, str.Transparency, str.CanCollide, str.FixedSize, false, str.RepositoryName, str.Invisible, str.Shape, str.Model, str.UID, uid});
+                    PluginService.runEvent("onBrickCreated", uid, new object[] {str.Name, new Vector3(str.Xpos, str.Ypos, str.Zpos), new Vector3(str.Xsize, str.Ysize, str.Zsize), new Vector3(str.Xrot, str.Yrot, str.Zrot), Color.FromArgb(str.R, str.G, str.B), Color.FromArgb(str.LR, str.LG, str.LB), str.LRange, str.Transparency, str.CanCollide, str.FixedSize, false, str.RepositoryName, str.Invisible, str.Shape, str.Model, str.UID, uid});
                 }
             }
             Console.WriteLine("undelete");
@@ -1002,15 +997,16 @@ namespace OpenGLBrickPile
         }
         
         /// <summary>
-        /// The one place Objects entries are written. It marks the scene changed and, unless eventt
-        /// is false, tells plugins: onBrickChanged for live parts, onBrickDeleted for deleted ones.
+        /// The one place Objects entries are written. It marks the scene changed and, unless
+        /// sendEvents is false, tells plugins: onBrickChanged for live parts, onBrickDeleted for
+        /// deleted ones.
         /// </summary>
-        public static void setCube(int cubeUID, cubeTemplate cube, bool eventt=true) {
+        public static void setCube(int cubeUID, cubeTemplate cube, bool sendEvents=true) {
             Objects[cubeUID] = cube;
             Program.changed=true;
-            if (eventt) {
+            if (sendEvents) {
                 if (!cube.Deleted) {
-                    PluginService.runEvent("onBrickChanged", cubeUID, new object[]{cube.Name, new Vector3(cube.Xpos, cube.Ypos, cube.Zpos), new Vector3(cube.Xsize, cube.Ysize, cube.Zsize), new Vector3(cube.Xrot, cube.Yrot, cube.Zrot), (System.Drawing.Color)System.Drawing.Color.FromArgb((int)cube.R, (int)cube.G, (int)cube.B), (System.Drawing.Color)System.Drawing.Color.FromArgb((int)cube.LR, (int)cube.LG, (int)cube.LB), cube.LRange, cube.Transparency, cube.CanCollide, cube.FixedSize, false, cube.RepositoryName, cube.Invisible, cube.Shape, cube.Model, cube.UID, cubeUID});
+                    PluginService.runEvent("onBrickChanged", cubeUID, new object[]{cube.Name, new Vector3(cube.Xpos, cube.Ypos, cube.Zpos), new Vector3(cube.Xsize, cube.Ysize, cube.Zsize), new Vector3(cube.Xrot, cube.Yrot, cube.Zrot), Color.FromArgb(cube.R, cube.G, cube.B), Color.FromArgb(cube.LR, cube.LG, cube.LB), cube.LRange, cube.Transparency, cube.CanCollide, cube.FixedSize, false, cube.RepositoryName, cube.Invisible, cube.Shape, cube.Model, cube.UID, cubeUID});
                 } else {
                     PluginService.runEvent("onBrickDeleted", cubeUID, cube.UID);
                 }
@@ -1058,12 +1054,12 @@ namespace OpenGLBrickPile
             }
         }
 
-        public static void setLocked(object cubeUID, bool? newCollision)
+        public static void setLocked(object cubeUID, bool? newLocked)
         {
             void update(int uid) {
                 cubeTemplate str = Objects[uid];
-                // Despite the parameter name, this sets Locked. A null value toggles it.
-                str.Locked = newCollision ?? !str.Locked;
+                // A null value toggles the current flag.
+                str.Locked = newLocked ?? !str.Locked;
                 setCube(uid, str);
             }
             
@@ -1087,18 +1083,12 @@ namespace OpenGLBrickPile
                 
                 // Only the vertex count matters here. One colour entry is written per vertex in
                 // the part's slot.
-                List<Vector3> tempVertices = new List<Vector3>();
+                int elementPos = Program.VerticesIdentifierReverse[uid];
+                int vertexIndex = 0;
                 foreach (Vector3 vertex in objRepo.Repository[str.RepositoryName+"_Tris"])
                 {
-                    tempVertices.Add(vertex);
-                }
-                
-                int elementPos = Program.VerticesIdentifierReverse[uid];
-                int plusor = 0;
-                foreach (Vector3 mvs in tempVertices)
-                {
-                    Program.quadColors[plusor+elementPos] = new Vector3((float)str.R/255f,(float)str.G/255f,(float)str.B/255f);
-                    plusor += 1;
+                    Program.quadColors[vertexIndex+elementPos] = new Vector3(str.R/255f,str.G/255f,str.B/255f);
+                    vertexIndex += 1;
                 }
             }
             
