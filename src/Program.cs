@@ -355,7 +355,7 @@ void main(void)
 
         public static Vector3 originRotation = new Vector3(0, 0, 0);
         private static Vector3 originCameraPosition = new Vector3(0, 0, 0);
-        private static Vector3 initalCamPos;
+        private static Vector3 initialCamPos;
         private static int scrollStartX = 0;
         private static int scrollStartY = 0;
 
@@ -575,22 +575,21 @@ void main(void)
                         }
                         if (SDL.SDL_GetKeyName(keyEvent.keysym.sym) == "Tab")
                         {
-                            // 9 is the Win32 SW_RESTORE command, which un-minimizes the console
-                            // before it is brought to the front.
-                            NativeMethods.ShowWindow(consoleWindowHandle, 9);
+                            // Un-minimizes the console before it is brought to the front.
+                            NativeMethods.ShowWindow(consoleWindowHandle, NativeMethods.ShowWindowCommands.Restore);
                             NativeMethods.SetForegroundWindow(consoleWindowHandle);
                         }
-                        string keyCharX = SDL.SDL_GetKeyName(keyEvent.keysym.sym);
-                        KeyboardService.setKeyDown(keyCharX);
-                        ConsoleCommands.runKey(keyCharX);
-                        OnKeyDown(keyCharX);
+                        string keyName = SDL.SDL_GetKeyName(keyEvent.keysym.sym);
+                        KeyboardService.setKeyDown(keyName);
+                        ConsoleCommands.runKey(keyName);
+                        OnKeyDown(keyName);
 
                     }
                     else if (e.type == SDL.SDL_EventType.SDL_KEYUP)
                     {
-                        string keyCharX = SDL.SDL_GetKeyName(e.key.keysym.sym);
-                        KeyboardService.setKeyUp(keyCharX);
-                        OnKeyUp(keyCharX);
+                        string keyName = SDL.SDL_GetKeyName(e.key.keysym.sym);
+                        KeyboardService.setKeyUp(keyName);
+                        OnKeyUp(keyName);
                     }
                     else if (e.type == SDL.SDL_EventType.SDL_MOUSEBUTTONDOWN)
                     {
@@ -745,8 +744,8 @@ void main(void)
             Color baseplatecolor = Color.FromArgb(255, 127, 255, 127);
 
             Dictionary<string, int> bricks = new Dictionary<string, int>();
-            Dictionary<string, int> uidMatrix = new Dictionary<string, int>();
-            List<List<object>> HttpWait = new List<List<object>>();
+            Dictionary<string, int> uidMap = new Dictionary<string, int>();
+            List<List<object>> heldBackBricks = new List<List<object>>();
 
 
             foreach (string line in lines)
@@ -764,18 +763,18 @@ void main(void)
                     else if (linecount == 4)
                     {
                         decimal.TryParse(parts[0], System.Globalization.NumberStyles.Any,
-                                     CultureInfo.InvariantCulture, out decimal val);
-                        int r = (int)Math.Floor(Math.Clamp(val * 255, 0, 255));
+                                     CultureInfo.InvariantCulture, out decimal redValue);
+                        int r = (int)Math.Floor(Math.Clamp(redValue * 255, 0, 255));
                         decimal.TryParse(parts[1], System.Globalization.NumberStyles.Any,
-                                     CultureInfo.InvariantCulture, out decimal val2);
-                        int g = (int)Math.Floor(Math.Clamp(val2 * 255, 0, 255));
+                                     CultureInfo.InvariantCulture, out decimal greenValue);
+                        int g = (int)Math.Floor(Math.Clamp(greenValue * 255, 0, 255));
                         decimal.TryParse(parts[2], System.Globalization.NumberStyles.Any,
-                                     CultureInfo.InvariantCulture, out decimal val3);
-                        int b = (int)Math.Floor(Math.Clamp(val3 * 255, 0, 255));
+                                     CultureInfo.InvariantCulture, out decimal blueValue);
+                        int b = (int)Math.Floor(Math.Clamp(blueValue * 255, 0, 255));
                         decimal.TryParse(parts[3], System.Globalization.NumberStyles.Any,
-                                     CultureInfo.InvariantCulture, out decimal val4);
+                                     CultureInfo.InvariantCulture, out decimal alphaValue);
 
-                        int alpha = (int)Math.Floor(Math.Clamp(val4 * 255, 0, 255));
+                        int alpha = (int)Math.Floor(Math.Clamp(alphaValue * 255, 0, 255));
                         // The file stores the baseplate colour blue first, so the fields are
                         // passed reversed to rebuild red, green and blue.
                         baseplatecolor = Color.FromArgb(alpha, b, g, r);
@@ -788,8 +787,8 @@ void main(void)
                     }
                     else if (linecount == 7)
                     {
-                        float.TryParse(parts[0], out var SI);
-                        SunIntensity = SI;
+                        float.TryParse(parts[0], out var sunIntensity);
+                        SunIntensity = sunIntensity;
                     }
                     else if (linecount == 5)
                     {
@@ -928,12 +927,12 @@ void main(void)
                                 // after it. Alpha blending without sorting depends on that order.
                                 if (transparency >= 1)
                                 {
-                                    int uidX = createOBJ(exePath + shapeType + ".obj", brickName, new System.Numerics.Vector3(posX + sizeX / 2, posZ + sizeZ / 2, posY + sizeY / 2), new System.Numerics.Vector3(sizeX, sizeZ, sizeY), new System.Numerics.Vector3(RotX, RotZ, RotY), R * 255, G * 255, B * 255, 1 - transparency, CanCollide, LR * 255, LG * 255, LB * 255, LRANGE, uid);
-                                    uidMatrix.Add(uid, uidX);
+                                    int brickId = createOBJ(exePath + shapeType + ".obj", brickName, new System.Numerics.Vector3(posX + sizeX / 2, posZ + sizeZ / 2, posY + sizeY / 2), new System.Numerics.Vector3(sizeX, sizeZ, sizeY), new System.Numerics.Vector3(RotX, RotZ, RotY), R * 255, G * 255, B * 255, 1 - transparency, CanCollide, LR * 255, LG * 255, LB * 255, LRANGE, uid);
+                                    uidMap.Add(uid, brickId);
                                 }
                                 else
                                 {
-                                    HttpWait.Add(new List<object>() { exePath + shapeType + ".obj", brickName, new System.Numerics.Vector3(posX + sizeX / 2, posZ + sizeZ / 2, posY + sizeY / 2), new System.Numerics.Vector3(sizeX, sizeZ, sizeY), new System.Numerics.Vector3(RotX, RotZ, RotY), R * 255, G * 255, B * 255, 1 - transparency, CanCollide, LR * 255, LG * 255, LB * 255, LRANGE, uid });
+                                    heldBackBricks.Add(new List<object>() { exePath + shapeType + ".obj", brickName, new System.Numerics.Vector3(posX + sizeX / 2, posZ + sizeZ / 2, posY + sizeY / 2), new System.Numerics.Vector3(sizeX, sizeZ, sizeY), new System.Numerics.Vector3(RotX, RotZ, RotY), R * 255, G * 255, B * 255, 1 - transparency, CanCollide, LR * 255, LG * 255, LB * 255, LRANGE, uid });
                                 }
                             }
                             else
@@ -951,12 +950,12 @@ void main(void)
                                 {
                                     if (transparency >= 1)
                                     {
-                                        int uidX = createOBJ(output, modelid, new System.Numerics.Vector3(posX + sizeX / 2, posZ + sizeZ / 2, posY + sizeY / 2), new System.Numerics.Vector3(sizeX, sizeZ, sizeY), new System.Numerics.Vector3(RotX, RotZ, RotY), R * 255, G * 255, B * 255, 1 - transparency, CanCollide, LR * 255, LG * 255, LB * 255, LRANGE, uid);
-                                        uidMatrix.Add(uid, uidX);
+                                        int brickId = createOBJ(output, modelid, new System.Numerics.Vector3(posX + sizeX / 2, posZ + sizeZ / 2, posY + sizeY / 2), new System.Numerics.Vector3(sizeX, sizeZ, sizeY), new System.Numerics.Vector3(RotX, RotZ, RotY), R * 255, G * 255, B * 255, 1 - transparency, CanCollide, LR * 255, LG * 255, LB * 255, LRANGE, uid);
+                                        uidMap.Add(uid, brickId);
                                     }
                                     else
                                     {
-                                        HttpWait.Add(new List<object>() { output, modelid, new System.Numerics.Vector3(posX + sizeX / 2, posZ + sizeZ / 2, posY + sizeY / 2), new System.Numerics.Vector3(sizeX, sizeZ, sizeY), new System.Numerics.Vector3(RotX, RotZ, RotY), R * 255, G * 255, B * 255, 1 - transparency, CanCollide, LR * 255, LG * 255, LB * 255, LRANGE, uid });
+                                        heldBackBricks.Add(new List<object>() { output, modelid, new System.Numerics.Vector3(posX + sizeX / 2, posZ + sizeZ / 2, posY + sizeY / 2), new System.Numerics.Vector3(sizeX, sizeZ, sizeY), new System.Numerics.Vector3(RotX, RotZ, RotY), R * 255, G * 255, B * 255, 1 - transparency, CanCollide, LR * 255, LG * 255, LB * 255, LRANGE, uid });
                                     }
                                 }
                             }
@@ -1006,16 +1005,16 @@ void main(void)
                         {
 
                             // Held-back translucent bricks are created before a group line is
-                            // resolved. Otherwise their UIDs would be missing from uidMatrix, and
+                            // resolved. Otherwise their UIDs would be missing from uidMap, and
                             // they would drop out of the group.
-                            foreach (List<object> l in HttpWait)
+                            foreach (List<object> l in heldBackBricks)
                             {
-                                int uidX = createOBJ((string)l[0], (string)l[1], (Vector3)l[2], (Vector3)l[3],
+                                int brickId = createOBJ((string)l[0], (string)l[1], (Vector3)l[2], (Vector3)l[3],
                                     (Vector3)l[4], (float)l[5], (float)l[6], (float)l[7], (float)l[8], (bool)l[9], (float)l[10], (float)l[11],
                                     (float)l[12], (float)l[13], (string)l[14]);
-                                uidMatrix.Add((string)l[14], uidX);
+                                uidMap.Add((string)l[14], brickId);
                             }
-                            HttpWait.Clear();
+                            heldBackBricks.Clear();
                             List<int> groupObjects = new List<int>();
                             String[] groupSplit = line.Split(">GROUP ")[1].Split(" ");
                             float rX = float.Parse(groupSplit[1], CultureInfo.InvariantCulture);
@@ -1025,9 +1024,9 @@ void main(void)
 
                             foreach (string a in groupSplit)
                             {
-                                if (uidMatrix.ContainsKey(a.Trim()))
+                                if (uidMap.ContainsKey(a.Trim()))
                                 {
-                                    groupObjects.Add(uidMatrix[a.Trim()]);
+                                    groupObjects.Add(uidMap[a.Trim()]);
                                 }
                             }
                             GroupService.groupSpecific(groupObjects, new Vector3(rX, rY, rZ));
@@ -1039,12 +1038,12 @@ void main(void)
             }
             // Translucent bricks left over when no group line followed are created here, after all
             // opaque ones.
-            foreach (List<object> l in HttpWait)
+            foreach (List<object> l in heldBackBricks)
             {
-                int uidX = createOBJ((string)l[0], (string)l[1], (Vector3)l[2], (Vector3)l[3],
+                int brickId = createOBJ((string)l[0], (string)l[1], (Vector3)l[2], (Vector3)l[3],
                     (Vector3)l[4], (float)l[5], (float)l[6], (float)l[7], (float)l[8], (bool)l[9], (float)l[10], (float)l[11],
                     (float)l[12], (float)l[13], (string)l[14]);
-                uidMatrix.Add((string)l[14], uidX);
+                uidMap.Add((string)l[14], brickId);
             }
             clearVBOs(false);
             string brickInfo = "";
@@ -1086,7 +1085,7 @@ void main(void)
 
             // The map file's UIDs are mapped to the brick ids created in this session, so group
             // lines can find their members. TryAdd keeps the first brick when a UID appears twice.
-            Dictionary<string, int> uidMatrix = new Dictionary<string, int>(); //raw uids to instanced uids
+            Dictionary<string, int> uidMap = new Dictionary<string, int>(); //raw uids to instanced uids
 
             AmbienceColor = new System.Numerics.Vector3(brkf.AmbienceColor.R, brkf.AmbienceColor.G, brkf.AmbienceColor.B);
             skyColor = brkf.SkyColor;
@@ -1116,7 +1115,7 @@ void main(void)
                     // lightColor[0] holds the light range, and indexes 1 to 3 hold red, green and
                     // blue.
                     int uid = createOBJ(exePath + b.shape.ToLower() + ".obj", b.name, b.position, b.size, b.rotation, b.color.R, b.color.G, b.color.B, (255 - b.color.A) / 255.0f, b.collision, b.lightColor[1], b.lightColor[2], b.lightColor[3], b.lightColor[0], b.uid, b.locked);
-                    uidMatrix.TryAdd(b.uid, uid);
+                    uidMap.TryAdd(b.uid, uid);
                 }
                 else
                 {
@@ -1124,7 +1123,7 @@ void main(void)
                     if (output != "")
                     {
                         int uid = createOBJ(output, b.modelid, b.position, b.size, b.rotation, b.color.R, b.color.G, b.color.B, (255 - b.color.A) / 255.0f, b.collision, b.lightColor[1], b.lightColor[2], b.lightColor[3], b.lightColor[0], b.uid, b.locked);
-                        uidMatrix.TryAdd(b.uid, uid);
+                        uidMap.TryAdd(b.uid, uid);
                     }
                 }
             }
@@ -1153,9 +1152,9 @@ void main(void)
                 // collected.
                 foreach (string a in group.uids.TrimEnd().Split(">GROUP ")[1].Split(" "))
                 {
-                    if (uidMatrix.ContainsKey(a.Trim()))
+                    if (uidMap.ContainsKey(a.Trim()))
                     {
-                        groupObjects.Add(uidMatrix[a.Trim()]);
+                        groupObjects.Add(uidMap[a.Trim()]);
                     }
                 }
                 GroupService.groupSpecific(groupObjects, group.rotation);
@@ -1241,7 +1240,7 @@ void main(void)
             string shname = "";
             string modelname = "";
             string fileName = "WebModel";
-            Boolean fixedSize = false;
+            bool fixedSize = false;
 
             // A string starting with "#" is treated as the OBJ text itself, as returned for web
             // models, and is not treated as a file path. Web models are then cached and named by
@@ -1249,7 +1248,7 @@ void main(void)
             if (!obj.StartsWith("#"))
             {
                 shname = Path.GetFileNameWithoutExtension(obj);
-                fileName = (string)obj.Clone();
+                fileName = obj;
                 // Flags and domes keep a fixed size like web models do. Only the FixedSize flag
                 // records this; the geometry is still scaled here.
                 if (shname == "flag" || shname == "dome")
@@ -1286,12 +1285,12 @@ void main(void)
             cube.LB = (byte)Lb.GetValueOrDefault();
             // An LRange of -1 marks a brick that emits no light. buildMapString writes a +LIGHT
             // line only when the range differs from -1.
-            cube.LRange = (float)(Lrange != null ? (float)Lrange : -1);
+            cube.LRange = Lrange ?? -1;
             cube.Transparency = Transparency;
             cube.Shape = shname;
             cube.Model = modelname;
             cube.RepositoryName = fileName;
-            cube.CanCollide = (bool)(CanCollide != null ? (bool)CanCollide : true);
+            cube.CanCollide = CanCollide ?? true;
             cube.FixedSize = fixedSize;
             cube.GROUPID = -1;
             cube.Locked = locked;
@@ -1309,7 +1308,7 @@ void main(void)
                     VerticesIdentifierReverse[id] = VerticesIdentifier.Count - 1;
                 }
             }
-            var translation = System.Numerics.Matrix4x4.CreateScale(new Vector3(Size.X, Size.Y, Size.Z));
+            var scaling = System.Numerics.Matrix4x4.CreateScale(Size);
             var roll = System.Numerics.Matrix4x4.CreateRotationX(Orientation.X * (float)Math.PI / 180);
             var pitch = System.Numerics.Matrix4x4.CreateRotationZ(Orientation.Z * (float)Math.PI / 180);
             var yaw = System.Numerics.Matrix4x4.CreateRotationY(Orientation.Y * (float)Math.PI / 180);
@@ -1317,13 +1316,13 @@ void main(void)
             // System.Numerics uses row vectors, so this product applies left to right: scale
             // first, then rotate about X, then Z, then Y, and translate last. Reordering these
             // changes where rotated or scaled bricks end up.
-            var matrix = translation * roll * pitch * yaw * pos;
+            var matrix = scaling * roll * pitch * yaw * pos;
             foreach (var val in quadVerticesX)
             {
 
                 var translated = System.Numerics.Vector3.Transform(val, matrix);
                 quadVertices.Add(translated);
-                quadColors.Add(new System.Numerics.Vector3((float)r / 255, (float)g / 255, (float)b / 255));
+                quadColors.Add(new System.Numerics.Vector3(r / 255, g / 255, b / 255));
                 quadTransparencies.Add(Transparency);
                 // Elements are sequential with no vertex sharing, so element i always equals
                 // vertex i. Code that indexes quadVertices by triangle relies on this.
@@ -1399,7 +1398,7 @@ void main(void)
                 Cube.setTransparency(id, 1);
             }
 
-            PluginService.runEvent("onBrickCreated", id, new object[] { cube.Name, new System.Numerics.Vector3(cube.Xpos, cube.Ypos, cube.Zpos), new System.Numerics.Vector3(cube.Xsize, cube.Ysize, cube.Zsize), new System.Numerics.Vector3(cube.Xrot, cube.Yrot, cube.Zrot), Color.FromArgb((int)cube.R, cube.G, cube.B), Color.FromArgb(cube.LR, cube.LG, cube.LB), cube.LRange, cube.Transparency, cube.CanCollide, cube.FixedSize, false, cube.RepositoryName, cube.Invisible, cube.Shape, cube.Model, cube.UID, id });
+            PluginService.runEvent("onBrickCreated", id, new object[] { cube.Name, new System.Numerics.Vector3(cube.Xpos, cube.Ypos, cube.Zpos), new System.Numerics.Vector3(cube.Xsize, cube.Ysize, cube.Zsize), new System.Numerics.Vector3(cube.Xrot, cube.Yrot, cube.Zrot), Color.FromArgb(cube.R, cube.G, cube.B), Color.FromArgb(cube.LR, cube.LG, cube.LB), cube.LRange, cube.Transparency, cube.CanCollide, cube.FixedSize, false, cube.RepositoryName, cube.Invisible, cube.Shape, cube.Model, cube.UID, id });
             return id;
         }
 
@@ -1551,12 +1550,12 @@ void main(void)
             // maps are never overwritten.
             if (savable == false || ExportAsNewFile == true)
             {
-                string folder_path = TinyFileDialogs.saveFile("Save BRK File", mapName, brkString, "BRK files", "brk", true);
+                string savedPath = TinyFileDialogs.saveFile("Save BRK File", mapName, brkString, "BRK files", "brk", true);
 
-                if (folder_path != "")
+                if (savedPath != "")
                 {
                     savable = true;
-                    mapPath = folder_path;
+                    mapPath = savedPath;
                     mapName = Path.GetFileName(mapPath);
                     changed = false;
                     setfps = true;
@@ -1579,7 +1578,7 @@ void main(void)
             // rounding noise in the saved text. For example, compressDigit(1.23456f, 3) gives
             // 1234.56, rounds to 1235, and returns 1.235. The decimal Math.Round default rounds
             // exact halves to even.
-            return (float)(float)Math.Round((decimal)(val * Math.Pow(10, digits))) / (float)Math.Pow(10, digits);
+            return (float)Math.Round((decimal)(val * Math.Pow(10, digits))) / (float)Math.Pow(10, digits);
         }
 
         internal static string buildMapString(bool noGroups)
@@ -1590,11 +1589,11 @@ void main(void)
             // that. Ambience is written Z, Y, X, matching the reversed order in which the old
             // loader reads it.
             brkString.Append("B R I C K  W O R K S H O P  V0.2.0.0\n\n")
-                .Append(((float)AmbienceColor.Z / 255).ToString(System.Globalization.CultureInfo.InvariantCulture))
+                .Append((AmbienceColor.Z / 255).ToString(System.Globalization.CultureInfo.InvariantCulture))
                 .Append(" ")
-                .Append(((float)AmbienceColor.Y / 255).ToString(System.Globalization.CultureInfo.InvariantCulture))
+                .Append((AmbienceColor.Y / 255).ToString(System.Globalization.CultureInfo.InvariantCulture))
                 .Append(" ")
-                .Append(((float)AmbienceColor.X / 255).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                .Append((AmbienceColor.X / 255).ToString(System.Globalization.CultureInfo.InvariantCulture));
 
             List<Cube.cubeTemplate> cubeInstances = Cube.getList();
             // The baseplate is always element 0 of the brick list. It is saved through the header
@@ -1616,7 +1615,7 @@ void main(void)
                 .Append(" ")
                 .Append((skyColor.B / 255f).ToString(System.Globalization.CultureInfo.InvariantCulture))
                 .Append("\n")
-                .Append(((float)(baseplate.Xsize + baseplate.Zsize) / 2).ToString(System.Globalization.CultureInfo.InvariantCulture))
+                .Append(((baseplate.Xsize + baseplate.Zsize) / 2).ToString(System.Globalization.CultureInfo.InvariantCulture))
                 .Append("\n")
                 .Append(SunIntensity)
                 .Append("\n");
@@ -1707,13 +1706,13 @@ void main(void)
 
             brkString.Append("\n");
 
-            foreach (teamTemplate bTeams in TeamObjects)
+            foreach (teamTemplate team in TeamObjects)
             {
                 brkString.Append("\n>TEAM ")
-                    .Append(bTeams.Name)
-                    .Append("\n\t+COLOR " + (bTeams.R / 255f).ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + (bTeams.G / 255f).ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + (bTeams.B / 255f).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    .Append(team.Name)
+                    .Append("\n\t+COLOR " + (team.R / 255f).ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + (team.G / 255f).ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + (team.B / 255f).ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
-            int g = 0; int g2 = 0;
+            int groupIndex = 0; int savedGroupId = 0;
             if (!noGroups)
             {
                 foreach (var a in GroupService.ObjectGroups)
@@ -1721,24 +1720,24 @@ void main(void)
                     if (a.Count > 0)
                     {
 
-                        // g indexes every group slot, including empty ones, so it matches
-                        // GroupRotations. g2 numbers only the groups actually written, keeping the
-                        // saved ids contiguous.
-                        Vector3 GroupRotation = GroupService.GroupRotations[g];
+                        // groupIndex indexes every group slot, including empty ones, so it matches
+                        // GroupRotations. savedGroupId numbers only the groups actually written,
+                        // keeping the saved ids contiguous.
+                        Vector3 GroupRotation = GroupService.GroupRotations[groupIndex];
 
-                        brkString.Append("\n>GROUP ").Append(g2).Append(" ")
+                        brkString.Append("\n>GROUP ").Append(savedGroupId).Append(" ")
                             .Append(GroupRotation.X.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(" ")
                             .Append(GroupRotation.Y.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(" ")
                             .Append(GroupRotation.Z.ToString(System.Globalization.CultureInfo.InvariantCulture));
                         foreach (var b in a)
                         {
                             // Group members are stored as brick indexes and written as their UIDs.
-                            // The loaders map UIDs back to new indexes through uidMatrix.
+                            // The loaders map UIDs back to new indexes through uidMap.
                             brkString.Append(" ").Append(cubeInstances[b].UID);
                         }
-                        g2++;
+                        savedGroupId++;
                     }
-                    g++;
+                    groupIndex++;
                 }
 
                 // The camera line holds position, look-at point and sun direction, nine numbers in
@@ -2029,7 +2028,7 @@ void main(void)
             for (int i = 0; i < processorCount; i++)
             {
                 int currentProcessor = i;
-                var gun = async () =>
+                var scanSlice = async () =>
                 {
 
                     // Splits the vertex list into processorCount slices and steps one triangle (3
@@ -2055,7 +2054,7 @@ void main(void)
                         }
                     }
                 };
-                await gun();
+                await scanSlice();
             }
             if (foundPosition)
             {
@@ -2167,12 +2166,12 @@ void main(void)
             }
             if (mouseLeftDown)
             {
-                SDL.SDL_GetMouseState(out int axissX, out int axissY);
+                SDL.SDL_GetMouseState(out int mouseX, out int mouseY);
                 // This applies only once a tool handle was grabbed on press. The camera's movement
                 // since the press is passed along, so dragging while flying stays anchored.
                 if (mouseClickOrigin.X != 0)
                 {
-                    ToolService.apply((int)mouseClickOrigin.Y, (int)mouseClickOrigin.Z, axissX, axissY,
+                    ToolService.apply((int)mouseClickOrigin.Y, (int)mouseClickOrigin.Z, mouseX, mouseY,
                         originModelOffset, originScaleOffset, originRotationOffset, CameraPosition - originCameraPosition);
 
 
@@ -2241,7 +2240,7 @@ void main(void)
             Gl.BindBuffer(BufferTarget.ArrayBuffer, 0);
 
         }
-        public void renderOutlineLayer2()
+        public void renderOutlineStencil()
         {
             Gl.Enable(EnableCap.StencilTest);
 
@@ -2301,9 +2300,9 @@ void main(void)
             // direction.
             if (KeyR)
             {
-                System.Numerics.Vector3 fp = CameraLookAt - CameraPosition;
-                fp.Normalize();
-                LightDirection = fp * -1;
+                System.Numerics.Vector3 viewDirection = CameraLookAt - CameraPosition;
+                viewDirection.Normalize();
+                LightDirection = viewDirection * -1;
                 program["light_direction"].SetValue(LightDirection);
             }
 
@@ -2623,7 +2622,7 @@ void main(void)
             }
             if (button == 2 && state == "Down")
             {
-                initalCamPos = CameraPosition;
+                initialCamPos = CameraPosition;
                 mouseMiddleDown = true;
                 PluginService.runEvent("onMouseMiddle", true);
                 scrollStartX = x;
