@@ -191,7 +191,7 @@ namespace OpenGLBrickPile
                 "template", delegate(string command, string rawCommand)
                 {
                     Program.savable = false;
-                    Program.loadMap2(Program.exePath + "Template.brk");
+                    Program.loadMap(Program.exePath + "Template.brk");
                 }
             },
             {
@@ -326,7 +326,7 @@ namespace OpenGLBrickPile
                     // loaded.
                     if (res != "" && res  != " " && !string.IsNullOrEmpty(res))
                     {
-                        Program.loadMap2(res);
+                        Program.loadMap(res);
                         // The opened file becomes the target of later plain saves.
                         Program.savable = true;
                     }
@@ -606,7 +606,7 @@ namespace OpenGLBrickPile
                     // The map loses its file link, so /export will not write over the previous
                     // file.
                     Program.savable = false;
-                    Program.loadMap2(Program.exePath + "blankMap.brk");
+                    Program.loadMap(Program.exePath + "blankMap.brk");
                 }
             },
             {

@@ -505,14 +505,14 @@ void main(void)
             PluginService.Initialize();
             if (args.Length > 0)
             {
-                loadMap2(args[0]);
+                loadMap(args[0]);
             }
             else
             {
                 try
                 {
                     string latestBrk = File.ReadAllText(exePath + "/latest.path");
-                    loadMap2(latestBrk);
+                    loadMap(latestBrk);
                     // The template and blank maps load but are marked not savable, so the first
                     // save opens a Save As dialog and does not overwrite them.
                     if (latestBrk == exePath + "Template.brk" || latestBrk == exePath + "blankMap.brk")
@@ -522,7 +522,7 @@ void main(void)
                 }
                 catch
                 {
-                    loadMap2(exePath + "Template.brk");
+                    loadMap(exePath + "Template.brk");
                     savable = false;
                 }
             }
@@ -654,7 +654,7 @@ void main(void)
                                     {
                                         if (success)
                                         {
-                                            loadMap2(filePath);
+                                            loadMap(filePath);
                                         }
                                     })});
                                 });
@@ -1063,7 +1063,7 @@ void main(void)
             LightingService.updateLights();
         }
 
-        public static void loadMap2(string brk)
+        public static void loadMap(string brk)
         {
             // The path is recorded before parsing, so it is recorded even if the load throws. Main
             // reads it back on the next start.
@@ -1741,7 +1741,7 @@ void main(void)
                 }
 
                 // The camera line holds position, look-at point and sun direction, nine numbers in
-                // all. loadMap2 restores them from it.
+                // all. loadMap restores them from it.
                 brkString.Append("\n>CAM BRICK PILE " + CameraPosition.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + CameraPosition.Y.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + CameraPosition.Z.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + CameraLookAt.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + CameraLookAt.Y.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + CameraLookAt.Z.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + LightDirection.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + LightDirection.Y.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + LightDirection.Z.ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
             return brkString.ToString();
@@ -2157,7 +2157,7 @@ void main(void)
                     UpdateCamera(deltaTime);
                 }
                 // The look-at point is rebuilt from pitch (rotXZ) and yaw (rotY) every frame. It
-                // stays about one unit ahead, which loadMap2 relies on when it recovers the
+                // stays about one unit ahead, which loadMap relies on when it recovers the
                 // angles.
                 CameraLookAt.X = CameraPosition.X + (float)(Math.Cos(rotXZ) * (Math.Sin(rotY) + (Math.Sin(rotXZ) * Math.Sin(rotY))));
                 CameraLookAt.Y = CameraPosition.Y + (float)Math.Sin(rotXZ);

@@ -45,7 +45,7 @@ public abstract class GlTest : IDisposable
     protected string Open(string name, string text)
     {
         File.WriteAllText(dir + name, text);
-        Program.loadMap2(dir + name);
+        Program.loadMap(dir + name);
         return dir + name;
     }
 
