@@ -100,7 +100,7 @@ namespace OpenGLBrickPile
             if (!InteractionStarted)
             {
                 InteractionStarted = true;
-                Color color2 = await PickColor(color, colorDialog =>
+                Color pickedColor = await PickColor(color, colorDialog =>
                 {
                     double red = colorDialog.Rgba.Red;
                     double green = colorDialog.Rgba.Green;
@@ -118,7 +118,7 @@ namespace OpenGLBrickPile
                         act((Color)lastColor);
                 });
                 InteractionStarted = false;
-                return color2;
+                return pickedColor;
             }
             return color;
         }
@@ -137,7 +137,7 @@ namespace OpenGLBrickPile
                     // 63.75, truncated to 191.
                     selectedColor = Color.FromArgb((int)(255f - cubeTemplate.Transparency * 255f), (int)cubeTemplate.R, (int)cubeTemplate.G, (int)cubeTemplate.B);
                 }
-                Color _ = await PickColor(selectedColor, null);
+                await PickColor(selectedColor, null);
                 if (lastColor != null)
                 {
                     Color lastC = (Color)lastColor;
